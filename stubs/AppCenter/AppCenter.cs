@@ -1,0 +1,79 @@
+// Stand-in for Microsoft.AppCenter, Microsoft.AppCenter.Analytics and Microsoft.AppCenter.Crashes
+// (telemetry). It keeps the settings it is given and runs the crash-report callbacks for an
+// unhandled exception, but sends nothing anywhere.
+using System;
+using System.Linq;
+using Microsoft.AppCenter.Crashes;
+
+namespace Microsoft.AppCenter
+{
+    public static class AppCenter
+    {
+        internal static string CountryCode;
+
+        public static void SetCountryCode(string countryCode)
+        {
+            CountryCode = countryCode;
+        }
+
+        public static void Start(string appSecret, params Type[] services)
+        {
+            if (services.Contains(typeof(Crashes.Crashes)))
+                Crashes.Crashes.Enable();
+        }
+    }
+}
+
+namespace Microsoft.AppCenter.Analytics
+{
+    public static class Analytics
+    {
+    }
+}
+
+namespace Microsoft.AppCenter.Crashes
+{
+    public enum UserConfirmation
+    {
+        AlwaysSend,
+    }
+
+    public class ErrorReport
+    {
+        internal ErrorReport(Exception exception)
+        {
+            Exception = exception;
+        }
+
+        internal Exception Exception { get; }
+    }
+
+    public static class Crashes
+    {
+        static bool enabled;
+        internal static UserConfirmation? Confirmation;
+
+        public static Func<bool> ShouldAwaitUserConfirmation { get; set; }
+        public static Func<ErrorReport, bool> ShouldProcessErrorReport { get; set; }
+
+        public static void NotifyUserConfirmation(UserConfirmation confirmation)
+        {
+            Confirmation = confirmation;
+        }
+
+        internal static void Enable()
+        {
+            if (enabled)
+                return;
+            enabled = true;
+            AppDomain.CurrentDomain.UnhandledException += (sender, e) =>
+            {
+                // A report is prepared and the callbacks are asked, as the real service would;
+                // nothing is stored or sent.
+                var report = new ErrorReport(e.ExceptionObject as Exception);
+                if (ShouldProcessErrorReport?.Invoke(report) ?? true)
+                    ShouldAwaitUserConfirmation?.Invoke();
+            };
+        }
+    }
+}
