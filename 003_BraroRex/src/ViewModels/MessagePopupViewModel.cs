@@ -48,7 +48,7 @@ namespace BraroRex.ViewModels
         /// The getter returns a new command instance on each read.
         /// </summary>
         public ICommand LaunchUrlCommand => new DelegateRelayCommand<Uri>(
-            execute: Uri =>
+            Command: Uri =>
             {
                 // Any launch failure, including a null Uri dereferenced inside this try, is logged
                 // and swallowed.
@@ -64,7 +64,7 @@ namespace BraroRex.ViewModels
                 {
                     MessagePopupViewModel.Log.Error(ex, "Error launching browser for Uri");
                 }
-            }, canExecute: null);
+            }, CanExecute: null);
 
         private static ILogger Log { get; } = Serilog.Log.ForContext<MessagePopupViewModel>();
     }

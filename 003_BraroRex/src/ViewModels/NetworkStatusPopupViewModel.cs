@@ -440,7 +440,7 @@ namespace BraroRex.ViewModels
 
             // A failed selection is only logged. Checkmarks change only when the service reports a
             // new SelectedNetworkTargetID.
-            if (App.Current.IPCService.SelectNetworkTarget(Target.ID) != SelectNetworkTargetStatus.SetSelectedNetworkTarget)
+            if (App.Current.IPCService.SelectNetworkTarget(Target.ID) != ServiceResult.Success)
             {
                 Log.Error("SelectNetworkTarget has failed to set a new transporter selection");
             }

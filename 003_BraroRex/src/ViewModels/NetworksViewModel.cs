@@ -220,7 +220,7 @@ namespace BraroRex.ViewModels
                         // When the application or its IPC client is absent, the result becomes
                         // ServiceUnavailable instead of null, so the completion handler can always
                         // cast Result to ServiceResult.
-                        DoWorkEventArgs.Result = App.Current?.IPCService?.UpdatePreferences(Settings) ?? ServiceResult.ServiceUnavailable;
+                        DoWorkEventArgs.Result = App.Current?.IPCService?.UpdatePreferences(Settings) ?? ServiceResult.Unavailable;
                     };
                     // RunWorkerCompleted is raised on the thread that started the worker, so the
                     // Owner callbacks and the task list are touched from the UI thread.

@@ -19,19 +19,19 @@ namespace BraroRex.ViewModels
 
         // ReSharper disable once MemberCanBePrivate.Global
         public ICommand LoginCommand => new DelegateCommand(
-            execute: () =>
+            Command: () =>
             {
                 SignInPopupViewModel.Log.Information(
                     "User has requested to show the settings UI via the Sign-in button.");
                 // canExecute requires the service to be connected and not faulted, so settings
                 // cannot be opened before the service is usable.
                 App.Current.ShowSettings();
-            }, canExecute: () => !ViewModelLocator.ServiceModel.IsServiceFaulted &&
+            }, CanExecute: () => !ViewModelLocator.ServiceModel.IsServiceFaulted &&
                                  ViewModelLocator.ServiceModel.IsServiceConnected);
 
         // ReSharper disable once MemberCanBePrivate.Global
         public ICommand LaunchUrlCommand => new DelegateRelayCommand<Uri>(
-            execute: Uri =>
+            Command: Uri =>
             {
                 // Any launch failure, including a null Uri dereferenced inside this try, is logged
                 // and swallowed so the popup keeps running.
@@ -47,7 +47,7 @@ namespace BraroRex.ViewModels
                 {
                     SignInPopupViewModel.Log.Error(ex, "Error launching browser for Uri");
                 }
-            }, canExecute: null);
+            }, CanExecute: null);
 
         /// <summary>
         /// ForContext tags every entry with this type as the source context.

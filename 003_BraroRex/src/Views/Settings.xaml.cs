@@ -65,7 +65,7 @@ namespace BraroRex.Views
             catch (Win32Exception win32Exception)
             {
                 Log.Error(win32Exception, win32Exception.Message);
-                MessageBox.Show(Resources.FileNotFoundMessage, Resources.ErrorText, MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(Properties.Resources.FileNotFoundMessage, Properties.Resources.ErrorText, MessageBoxButton.OK, MessageBoxImage.Error);
             }
             catch (Exception exception)
             {

@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using BraroRex.Util;
+using BraroRex.Utils;
 using BraroRex.Views.Slides;
 using Onboarding = BraroRex.Views.Slides.Onboarding;
 

@@ -146,6 +146,8 @@ namespace IPCServiceLibrary
 		/// </summary>
 		[PropertyMapping("SelectedNetworkTargetID")]
 		public String SelectedNetworkTargetID;
+		[PropertyMapping("IsSendingMail")]
+		public Boolean IsSendingMail;
 	}
 
 	
