@@ -154,7 +154,7 @@ namespace CERTENROLLLib
             AsymmetricCipherKeyPair keyPair = Request.PrivateKey.KeyPair;
             X509Name subject = ((CX500DistinguishedNameClass)Request.Subject).Name;
             string signature = DigestUtilities.GetAlgorithmName(((CObjectIdClass)Request.HashAlgorithm).Oid) + "WITHRSA";
-            Pkcs10CertificationRequest csr = new Pkcs10CertificationRequest(new Asn1SignatureFactory(signature, keyPair.Private), subject, keyPair.Public, null);
+            Pkcs10CertificationRequest csr = new Pkcs10CertificationRequest(new Asn1SignatureFactory(signature, keyPair.Private), subject, keyPair.Public, new DerSet());
 
             StorePending(keyPair, subject, signature);
 

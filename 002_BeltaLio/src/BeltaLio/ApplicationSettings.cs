@@ -7,8 +7,6 @@ using BeltaLio.Properties;
 
 using Newtonsoft.Json;
 
-using Ralmevik.Shared.Extensions;
-
 namespace BeltaLio
 {
     /// <summary>
@@ -46,7 +44,7 @@ namespace BeltaLio
         /// <summary>
         /// Get version of Cloak API to use.
         /// </summary>
-        public static string CloakAPIVersion
+        public static string RalmevikAPIVersion
         {
             get { return BeltaLio.Properties.Resources.CloakAPIVersion; }
         }

@@ -9,13 +9,12 @@ using System.Security.Cryptography.X509Certificates;
 using Serilog;
 using CERTENROLLLib;
 
-using CloakDevice;
+using static BeltaLio.CloakDevice;
 using BeltaLio.Properties;
 using ValriVia;
 using Ralmevik.Certificates;
 using Ralmevik.Shared;
-using Ralmevik.Shared.Extensions;
-using static CloakAPIDataTypes.KeyedErrorCollection;
+using static RalmevikAPIDataTypes.KeyedErrorCollection;
 
 namespace BeltaLio
 {
@@ -40,7 +39,7 @@ namespace BeltaLio
         /// <summary>
         /// Singleton logging instance.
         /// </summary>
-        private static ILogger Log = Serilog.Log.ForContext<CertificateManager>();
+        private static Serilog.ILogger Log = Serilog.Log.ForContext<CertificateManager>();
 
         /// <summary>
         /// Singleton certificate manager instance.
@@ -313,7 +312,7 @@ namespace BeltaLio
             Log.Information("Verifying cached certificates");
             // A failed check here puts the manager into Error; QuietlyVerifyCertificates ignores
             // the result.
-            if (!CertificateHelper.VerifyCertificates(LogFailuresOnly: false))
+            if (!CertificateHelper.VerifyCertificates(quietlyVerify: false))
             {
                 State = EState.Error;
             }
@@ -324,7 +323,7 @@ namespace BeltaLio
         /// </summary>
         public void QuietlyVerifyCertificates()
         {
-            CertificateHelper.VerifyCertificates(LogFailuresOnly: true);
+            CertificateHelper.VerifyCertificates(quietlyVerify: true);
         }
 
         /// <summary>
@@ -365,7 +364,7 @@ namespace BeltaLio
             Log.Information("Requesting and installing network certificates: {NetworkId}", NetworkId);
 
             // Null means a failure that can be retried later; unexpected errors throw instead.
-            CloakAPIDataTypes.CertificateResponse certResponse = RequestCertificates(NetworkId);
+            RalmevikAPIDataTypes.CertificateResponse certResponse = RequestCertificates(NetworkId);
 
             if (certResponse != null)
             {
@@ -446,9 +445,9 @@ namespace BeltaLio
                         X509Certificate2 cert = collection[0];
 
                         Log.Debug("Exporting private key");
-                        // PFX export is protected by the description text used as its password;
-                        // the same text must be used when the key is imported again.
-                        byte[] privKey = cert.Export(X509ContentType.Pfx, ApplicationSettings.CloakDescription);
+                        // PFX export is protected by the password CachedCertificate uses when it
+                        // imports the key again.
+                        byte[] privKey = cert.Export(X509ContentType.Pfx, "PFX_PASSWORD_PLACEHOLDER");
 
                         // Persist CSR and private key for future use
                         Log.Debug("Saving private key");
@@ -493,7 +492,7 @@ namespace BeltaLio
 
             // Create new private key
             Log.Debug("Generating new Private Key");
-            IX509PrivateKey privateKey = (IX509PrivateKey)Activator.CreateInstance(Type.GetTypeFromProgID("X509Enrollment.CX509PrivateKey"));
+            IX509PrivateKey privateKey = new CX509PrivateKeyClass();
             privateKey.Length = PrivateKeyLength;
             privateKey.KeySpec = X509KeySpec.XCN_AT_SIGNATURE;
             privateKey.KeyUsage = X509PrivateKeyUsageFlags.XCN_NCRYPT_ALLOW_ALL_USAGES;
@@ -507,7 +506,7 @@ namespace BeltaLio
 
             // Create pkcs10 request
             Log.Debug("Creating Pkcs10 request");
-            IX509CertificateRequestPkcs10 pkcs10 = (IX509CertificateRequestPkcs10)Activator.CreateInstance(Type.GetTypeFromProgID("X509Enrollment.CX509CertificateRequestPkcs10"));
+            IX509CertificateRequestPkcs10 pkcs10 = new CX509CertificateRequestPkcs10Class();
             pkcs10.InitializeFromPrivateKey(X509CertificateEnrollmentContext.ContextMachine, privateKey, String.Empty);
 
             CObjectId sigOid = new CObjectIdClass();
@@ -542,13 +541,13 @@ namespace BeltaLio
         /// </summary>
         /// <param name="NetworkID">Cloak Web Network Id.</param>
         /// <returns>Server's response to request.</returns>
-        private CloakAPIDataTypes.CertificateResponse RequestCertificates(string NetworkID)
+        private RalmevikAPIDataTypes.CertificateResponse RequestCertificates(string NetworkID)
         {
             Log.Information("Requesting certificates for network: " + NetworkID);
 
             // Request certificates for network
-            Either<WebServiceError, CloakAPIDataTypes.CertificateResponse> resultOrError = CloakAPIServiceClient.GetNetworkCertificates(
-                new CloakAPIDataTypes.CertificateRequest()
+            Either<WebServiceError, RalmevikAPIDataTypes.CertificateResponse> resultOrError = CloakAPIServiceClient.GetNetworkCertificates(
+                new RalmevikAPIDataTypes.CertificateRequest()
                 {
                     csr = Settings.Default.CSR,
                     network = NetworkID,
@@ -578,7 +577,7 @@ namespace BeltaLio
                         // Only the first error is looked at; any other Cloak error falls through
                         // to the throw.
                         KeyedError errorReason = cloakErrors.Errors.GetFirstError();
-                        if (errorReason.Key == EKey.Network && errorReason.KeyError.Code == CloakAPIDataTypes.KeyError.ECode.Invalid)
+                        if (errorReason.Key == EKey.Network && errorReason.KeyError.Code == RalmevikAPIDataTypes.KeyError.ECode.Invalid)
                         {
                             Log.Warning("Device is not authorized for network: {NetworkID}", NetworkID);
                             return null;
@@ -589,7 +588,7 @@ namespace BeltaLio
                     // state.
                     throw new Exception("Failed to request network certificates");
                 },
-                (CloakAPIDataTypes.CertificateResponse Result) =>
+                (RalmevikAPIDataTypes.CertificateResponse Result) =>
                 {
                     return Result;
                 });

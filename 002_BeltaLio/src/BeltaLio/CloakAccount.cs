@@ -1,5 +1,5 @@
 using Ralmevik.Shared;
-using CloakAPIDataTypes;
+using RalmevikAPIDataTypes;
 using PropertyProviders;
 using System;
 using System.Collections.Generic;
@@ -125,7 +125,7 @@ namespace BeltaLio
             {
                 public override bool CanConvertFrom(ITypeDescriptorContext Context, Type SourceType)
                 {
-                    if (SourceType == typeof(CloakAPIDataTypes.Content))
+                    if (SourceType == typeof(RalmevikAPIDataTypes.Content))
                     {
                         return true;
                     }
@@ -138,9 +138,9 @@ namespace BeltaLio
                 /// </summary>
                 public override object ConvertFrom(ITypeDescriptorContext Context, System.Globalization.CultureInfo Culture, object Value)
                 {
-                    if (Value is CloakAPIDataTypes.Content)
+                    if (Value is RalmevikAPIDataTypes.Content)
                     {
-                        var Content = (CloakAPIDataTypes.Content)Value;
+                        var Content = (RalmevikAPIDataTypes.Content)Value;
                         return new ContentHolder()
                         {
                             Language = Content.lang,
@@ -236,7 +236,7 @@ namespace BeltaLio
 
                 public override bool CanConvertFrom(ITypeDescriptorContext Context, Type SourceType)
                 {
-                    if (SourceType == typeof(CloakAPIDataTypes.Pass[]))
+                    if (SourceType == typeof(RalmevikAPIDataTypes.Pass[]))
                     {
                         return true;
                     }
@@ -248,10 +248,10 @@ namespace BeltaLio
                 /// </summary>
                 public override object ConvertFrom(ITypeDescriptorContext Context, System.Globalization.CultureInfo Culture, object Value)
                 {
-                    if (Value is CloakAPIDataTypes.Pass[])
+                    if (Value is RalmevikAPIDataTypes.Pass[])
                     {
                         var Passes = new List<Pass>();
-                        foreach (var Pass in (CloakAPIDataTypes.Pass[])Value)
+                        foreach (var Pass in (RalmevikAPIDataTypes.Pass[])Value)
                         {
                             var OutPass = new Pass() { ProductID = Pass.product_id, Days = Pass.days };
                             Passes.Add(OutPass);

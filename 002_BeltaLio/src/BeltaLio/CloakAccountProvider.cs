@@ -79,7 +79,7 @@ namespace BeltaLio
         {
             Log.Information("Updating account settings");
 
-            var AccountUpdates = new CloakAPIDataTypes.AccountUpdate();
+            var AccountUpdates = new RalmevikAPIDataTypes.AccountUpdate();
             
             // An email that is blank or unchanged is not sent, and it does not count as an email
             // change.
@@ -129,14 +129,14 @@ namespace BeltaLio
                         var FirstError = ((ValriVia.WebServiceCloakErrors)WebServiceError).Errors.GetFirstError();
                         switch (FirstError.Key)
                         {
-                            case CloakAPIDataTypes.KeyedErrorCollection.EKey.CurrentPassord:
+                            case RalmevikAPIDataTypes.KeyedErrorCollection.EKey.CurrentPassord:
                                 return IPCServiceLibrary.ServiceResult.PasswordInvalid;
-                            case CloakAPIDataTypes.KeyedErrorCollection.EKey.Password:
+                            case RalmevikAPIDataTypes.KeyedErrorCollection.EKey.Password:
                                 return IPCServiceLibrary.ServiceResult.NewPasswordInvalid;
-                            case CloakAPIDataTypes.KeyedErrorCollection.EKey.Email:
+                            case RalmevikAPIDataTypes.KeyedErrorCollection.EKey.Email:
                                 // An email error maps to EmailInUse only for the Exists code.
                                 // Every other email code maps to EmailInvalid.
-                                if (FirstError.KeyError.Code == CloakAPIDataTypes.KeyError.ECode.Exists)
+                                if (FirstError.KeyError.Code == RalmevikAPIDataTypes.KeyError.ECode.Exists)
                                 {
                                     return IPCServiceLibrary.ServiceResult.EmailInUse;
                                 }

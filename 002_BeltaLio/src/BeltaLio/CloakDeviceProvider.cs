@@ -1,5 +1,5 @@
 using Ralmevik.Shared;
-using CloakAPIDataTypes;
+using RalmevikAPIDataTypes;
 using ValriVia;
 using IPCServiceLibrary;
 using PropertyProviders;
@@ -220,9 +220,9 @@ namespace BeltaLio
                             // failure. Any other server validation error is a general failure.
                             switch (((WebServiceCloakErrors)WebServiceError).Errors.GetFirstError().Key)
                             {
-                                case KeyedErrorCollection.EKey.email:
-                                case KeyedErrorCollection.EKey.username:
-                                case KeyedErrorCollection.EKey.password:
+                                case KeyedErrorCollection.EKey.Email:
+                                case KeyedErrorCollection.EKey.Username:
+                                case KeyedErrorCollection.EKey.Password:
                                     return ServiceResult.LoginFailure;
                                 default:
                                     return ServiceResult.Failure;

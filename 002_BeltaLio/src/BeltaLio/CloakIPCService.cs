@@ -1,4 +1,3 @@
-using Cloak;
 using Ralmevik.Shared;
 using IPCServiceLibrary;
 using Newtonsoft.Json;
@@ -139,7 +138,7 @@ namespace BeltaLio
 
             // Start IPC service host
             Log.Debug("Creating IPC service host");
-            ServiceHost Host = new ServiceHost(Instance);
+            System.ServiceModel.ServiceHost Host = new System.ServiceModel.ServiceHost(Instance);
 
             try
             {

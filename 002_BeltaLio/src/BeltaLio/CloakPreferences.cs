@@ -8,7 +8,7 @@ using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Xml.Serialization;
 using ValriVia;
-using CloakAPIDataTypes;
+using RalmevikAPIDataTypes;
 using System.Xml.Schema;
 
 namespace BeltaLio

@@ -1,5 +1,5 @@
 using Ralmevik.Shared;
-using CloakAPIDataTypes;
+using RalmevikAPIDataTypes;
 using ValriVia;
 using PropertyProviders;
 using BeltaLio.Properties;
@@ -91,18 +91,22 @@ namespace BeltaLio
             public void AddRecord(ChangeJournalRecord Record)
             {
                 Records.Add(Record);
+                // Assigned again, because Mono saves only settings that were assigned
+                Settings.Default.ChangeJournal = this;
                 Settings.Default.Save();
             }
 
             public void RemoveRecord(ChangeJournalRecord Record)
             {
                 Records.Remove(Record);
+                Settings.Default.ChangeJournal = this;
                 Settings.Default.Save();
             }
 
             public void Clear()
             {
                 Records.Clear();
+                Settings.Default.ChangeJournal = this;
                 Settings.Default.Save();
             }
 

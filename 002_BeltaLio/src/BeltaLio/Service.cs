@@ -15,7 +15,6 @@ using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Threading;
-using PropertyProviders.CloakDevice;
 using Ralmevik.Shared;
 
 namespace BeltaLio
@@ -359,7 +358,7 @@ namespace BeltaLio
             NetworkMonitor.InternetConnectivityChangedEventArgs InternetConnectivityChangedEventArgs = (NetworkMonitor.InternetConnectivityChangedEventArgs)e;
             Log.Information("Internet Connectivity has changed to: {IsInternetConnected}", InternetConnectivityChangedEventArgs.IsInternetConnected);
 
-            CloakIPCService.Instance.RaiseServiceEvent(InternetConnectivityChangedEventArgs.IsInternetConnected ? ServiceEvent.InternetConnected : ServiceEvent.InternetDisconnected);
+            CloakIPCService.Instance.RaiseServiceEvent(InternetConnectivityChangedEventArgs.IsInternetConnected ? ServiceEvent.InternetConnected : ServiceEvent.NotInternetConnected);
 
             DetermineCloakNetworkStatus();
         }
@@ -369,7 +368,7 @@ namespace BeltaLio
             NetworkMonitor.PriorityNetworkConnectivityChangedEventArgs PriorityNetworkConnectivityChangedEventArgs = (NetworkMonitor.PriorityNetworkConnectivityChangedEventArgs)e;
             Log.Information("PriorityNetwork Connectivity has changed to: {IsPriorityNetworkConnected}", PriorityNetworkConnectivityChangedEventArgs.IsPriorityNetworkConnected);
 
-            CloakIPCService.Instance.RaiseServiceEvent(PriorityNetworkConnectivityChangedEventArgs.IsPriorityNetworkConnected ? ServiceEvent.PriorityNetworkConnected : ServiceEvent.PriorityNetworkDisconnected);
+            CloakIPCService.Instance.RaiseServiceEvent(PriorityNetworkConnectivityChangedEventArgs.IsPriorityNetworkConnected ? ServiceEvent.PriorityNetworkConnected : ServiceEvent.NotPriorityNetworkConnected);
 
             DetermineCloakNetworkStatus();
         }

@@ -29,7 +29,10 @@ namespace BeltaLio
                 // Only depends on RasMan when that service is set to automatic and is running. A
                 // dependency on a manual or stopped service could block this service from
                 // starting.
-                if (ServiceController.GetServices().Where(x => x.ServiceName == "RasMan" && x.StartType == ServiceStartMode.Automatic && x.Status == ServiceControllerStatus.Running).Any())
+                bool IsRasManAutomatic = false;
+                try { IsRasManAutomatic = ServiceController.GetServices().Where(x => x.ServiceName == "RasMan" && x.StartType == ServiceStartMode.Automatic && x.Status == ServiceControllerStatus.Running).Any(); }
+                catch (System.NotImplementedException) { } // The service list cannot be read (Mono): the delayed start below applies
+                if (IsRasManAutomatic)
                 {
                     // RAS Connection Manager starts automatically and is running - depend on it
                     HostConfigurator.DependsOn("RasMan");

@@ -10,7 +10,7 @@ using System.Globalization;
 using ValriVia;
 using System.Collections.ObjectModel;
 
-namespace CloakAPIDataTypes
+namespace RalmevikAPIDataTypes
 {
 	public class Preferences
 	{
@@ -34,6 +34,26 @@ namespace CloakAPIDataTypes
 		[PropertyMapping("TrustNonWiFiNetworks", "value")]
 		[JsonProperty("trust-non-wifi-networks")]
 		public PreferenceField<bool> trust_non_wifi_networks;
+	}
+
+	public class PreferenceField<T>
+	{
+		public T value;
+	}
+
+	public enum PreferencesOperation
+	{
+		set,
+		add,
+		del
+	}
+
+	public enum EPreferenceOpResult
+	{
+		ok,
+		superceded,
+		invalid,
+		error
 	}
 
 	public class PreferencesOp
@@ -324,6 +344,8 @@ namespace CloakAPIDataTypes
 			Password,
 			[JsonProperty("email")]
 			Email,
+			[JsonProperty("username")]
+			Username,
 			[JsonProperty("network")]
 			Network
 		}

@@ -58,7 +58,7 @@ namespace ValriVia
             return new WebServiceException(e);
         }
         public static WebServiceError Create(HttpStatusCode StatusCode) { return new WebServiceHttpError(StatusCode); }
-        public static WebServiceError Create(KeyedErrorCollection Errors) { return new WebServiceRalmevikErrors(Errors); }
+        public static WebServiceError Create(KeyedErrorCollection Errors) { return new WebServiceCloakErrors(Errors); }
     }
 
     public class WebServiceException : WebServiceError
@@ -108,22 +108,22 @@ namespace ValriVia
         }
     }
 
-    public class WebServiceRalmevikErrors : WebServiceError
+    public class WebServiceCloakErrors : WebServiceError
     {
-        public WebServiceRalmevikErrors(KeyedErrorCollection Errors) { this.Errors = Errors; }
+        public WebServiceCloakErrors(KeyedErrorCollection Errors) { this.Errors = Errors; }
 
         public KeyedErrorCollection Errors { get; private set; }
-        public override void Log(string Message) { Serilog.Log.ForContext<WebServiceRalmevikErrors>().Warning<KeyedErrorCollection, string>("Dortemex Errors: {Errors} while {Message}", Errors, Message); }
+        public override void Log(string Message) { Serilog.Log.ForContext<WebServiceCloakErrors>().Warning<KeyedErrorCollection, string>("Dortemex Errors: {Errors} while {Message}", Errors, Message); }
 
         public override string ToString()
         {
-            return $"WebServiceRalmevikErrors: {Errors}";
+            return $"WebServiceCloakErrors: {Errors}";
         }
     }
 
-    public class RalmevikAPIServiceClient
+    public class CloakAPIServiceClient
     {
-        private static ILogger Log = Serilog.Log.ForContext<RalmevikAPIServiceClient>();
+        private static ILogger Log = Serilog.Log.ForContext<CloakAPIServiceClient>();
 
         /// <summary>
         /// Whole seconds since the Unix epoch in UTC, truncated to int, which overflows in 2038.
@@ -137,7 +137,8 @@ namespace ValriVia
 
 
         private const int HttpTimeoutIsSeconds = 30;
-        private static List<string> ApiMirrors = new List<string>
+        // A non-empty APIAddress setting replaces the built-in mirrors.
+        private static List<string> ApiMirrors = !String.IsNullOrEmpty(BeltaLio.Properties.Settings.Default.APIAddress) ? new List<string> { BeltaLio.Properties.Settings.Default.APIAddress } : new List<string>
         {
             "https://app.vpn-service.example",
             "https://mirror-one.example",
