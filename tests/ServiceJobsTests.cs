@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
+using System.Net.NetworkInformation;
 using System.ServiceModel;
 using BeltaLio;
 using IPCServiceLibrary;
@@ -65,6 +66,19 @@ namespace Tests
             return Client;
         }
 
+        /// <summary>Runs Change on the service's preferences and sends them back, holding SyncLock.</summary>
+        static void SetPreferences(Client Client, Action<Preferences> Change)
+        {
+            var Preferences = Right(Locked(() => Client.Service.GetPreferences()));
+            Change(Preferences);
+            Assert.Equal(ServiceResult.Success, Locked(() => Client.Service.UpdatePreferences(Preferences)));
+        }
+
+        /// <summary>This machine's wired adapters that are up and have a gateway: the connections trust evaluation lists.</summary>
+        static readonly string[] Wired = NetworkInterface.GetAllNetworkInterfaces()
+            .Where(Adapter => Adapter.OperationalStatus == OperationalStatus.Up && Adapter.NetworkInterfaceType == NetworkInterfaceType.Ethernet && Adapter.GetIPProperties().GatewayAddresses.Any())
+            .Select(Adapter => Adapter.Name).ToArray();
+
         JToken StoredDevice => JObject.Parse(Fixture.State)["devices"].FirstOrDefault(D => (string)D["device_id"] == Device.DeviceID);
         void EditState(Action<JObject> Edit) => Fixture.EditState(Text => { var State = JObject.Parse(Text); Edit(State); return State.ToString(); });
 
@@ -77,8 +91,10 @@ namespace Tests
             Assert.Equal(RASManager.EState.Ok, RASManager.Instance.State);
             Assert.Equal(NetworkMonitor.EState.Ok, NetworkMonitor.Instance.State);
             Assert.Equal(NetworkFilteringManager.EState.Ok, NetworkFilteringManager.Instance.State);
-            // Known limit: trust evaluation cannot join the adapters here, so no internet is seen
-            Assert.Equal(CloakNetworkStatus.NoInternet, Service.CloakNetworkStatus);
+            Assert.NotEmpty(Wired);
+            Assert.True(NetworkMonitor.Instance.IsInternetConnected);
+            Assert.Equal(Wired, NetworkMonitor.Instance.NetworkConnections.Select(Connection => Connection.Name));
+            Assert.Equal(SettingsManager.Instance.CloakPreferencesProvider.Properties.TrustNonWiFiNetworks ? CloakNetworkStatus.SafeDisconnected : CloakNetworkStatus.UnsafeDisconnected, Service.CloakNetworkStatus);
         }
 
         [Fact]
@@ -187,24 +203,26 @@ namespace Tests
             {
                 Right(Client.Service.RegisterClient());
                 Client.Service.SelectNetworkTarget("tgt-1");
-                var Preferences = Right(Locked(() => Client.Service.GetPreferences()));
-                Preferences.EnableLeakProtection = true;
-                Locked(() => Client.Service.UpdatePreferences(Preferences));
+                var Before = Service.CloakNetworkStatus;
+                SetPreferences(Client, Preferences => Preferences.EnableLeakProtection = true);
+                try
+                {
+                    Assert.Equal(ServiceResult.Success, Client.Service.SecureConnection());
+                    Assert.True(Client.Got(ServiceEvent.VPNDialing));
+                    Assert.True(Client.Got(CloakNetworkStatus.SafeConnected));
+                    Assert.True(Right(new Client().Service.RegisterClient()).IsConnectionSecured);
+                    Assert.Equal(NetworkFilteringManager.EFilteringMode.VPNConnected, NetworkFilteringManager.Instance.FilteringMode);
 
-                Assert.Equal(ServiceResult.Success, Client.Service.SecureConnection());
-                Assert.True(Client.Got(ServiceEvent.VPNDialing));
-                Assert.True(Client.Got(ServiceEvent.VPNConnected));
-                Assert.True(Right(new Client().Service.RegisterClient()).IsConnectionSecured);
-                Assert.Equal(NetworkFilteringManager.EFilteringMode.VPNConnected, NetworkFilteringManager.Instance.FilteringMode);
-
-                // Known limit: trust evaluation never lists the connections here, so UnsecureConnection fails
-                // on the missing list (SetTemporaryTrustedSSID) and answers Failure; signing out ends the VPN
-                Assert.Null(NetworkMonitor.Instance.NetworkConnections);
-                Assert.Equal(ServiceResult.Failure, Client.Service.UnsecureConnection());
-                Assert.Equal(ServiceResult.Success, Locked(() => Client.Service.Logout()));
-                Assert.True(Client.Got(ServiceEvent.VPNDisconnected));
-                Assert.False(Right(new Client().Service.RegisterClient()).IsConnectionSecured);
-                Assert.Equal(NetworkFilteringManager.EFilteringMode.None, NetworkFilteringManager.Instance.FilteringMode);
+                    Assert.Equal(ServiceResult.Success, Client.Service.UnsecureConnection());
+                    Assert.True(Client.Got(ServiceEvent.VPNDisconnected));
+                    Assert.False(Right(new Client().Service.RegisterClient()).IsConnectionSecured);
+                    Assert.Equal(NetworkFilteringManager.EFilteringMode.None, NetworkFilteringManager.Instance.FilteringMode);
+                    Assert.Equal(Before, Service.CloakNetworkStatus);
+                }
+                finally
+                {
+                    SetPreferences(Client, Preferences => Preferences.EnableLeakProtection = false);
+                }
             }
         }
 
@@ -358,6 +376,36 @@ namespace Tests
                 NetworkFilteringManager.Instance.HandleNetworkStackUpdate(RASManager.EConnectionState.Connected);
                 Fixture.Input.Add("suspend");
                 Assert.True(ServiceFixture.Wait(() => NetworkFilteringManager.Instance.FilteringMode == NetworkFilteringManager.EFilteringMode.None));
+            }
+        }
+        [Fact]
+        public void Job13_TrustEvaluationAndAutoSecure()
+        {
+            using (var Client = LoggedIn())
+            {
+                Right(Client.Service.RegisterClient());
+                Client.Service.SelectNetworkTarget("tgt-1");
+                var Original = Right(Locked(() => Client.Service.GetPreferences()));
+                // the connection list with each trust level, as pushed to the client
+                Func<NetworkConnection.ETrustLevel, bool> Pushed = Level => ServiceFixture.Wait(() => { lock (Client.Events) return Client.Events.OfType<ReadOnlyCollection<NetworkConnection>>().LastOrDefault()?.Select(Connection => Connection.Name + ":" + Connection.TrustLevel).SequenceEqual(Wired.Select(Name => Name + ":" + Level)) == true; });
+                try
+                {
+                    // untrusted: auto-secure dials by itself, and Stop leaves the network untrusted
+                    SetPreferences(Client, Preferences => { Preferences.TrustNonWiFiNetworks = false; Preferences.AutoConnectOnUntrusted = true; });
+                    Assert.True(Pushed(NetworkConnection.ETrustLevel.Untrusted));
+                    Assert.True(Client.Got(CloakNetworkStatus.UnsafeDisconnected));
+                    Assert.True(Client.Got(ServiceEvent.VPNConnected));
+                    Assert.Equal(ServiceResult.Success, Client.Service.UnsecureConnection());
+                    Assert.Equal(CloakNetworkStatus.UnsafeDisconnected, Service.CloakNetworkStatus);
+
+                    SetPreferences(Client, Preferences => Preferences.TrustNonWiFiNetworks = true);
+                    Assert.True(Pushed(NetworkConnection.ETrustLevel.TrustedEthernet));
+                    Assert.Equal(CloakNetworkStatus.SafeDisconnected, Service.CloakNetworkStatus);
+                }
+                finally
+                {
+                    Locked(() => Client.Service.UpdatePreferences(Original));
+                }
             }
         }
     }

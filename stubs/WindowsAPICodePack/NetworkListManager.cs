@@ -51,14 +51,15 @@ namespace Microsoft.WindowsAPICodePack.Net
             Adapter = adapter;
         }
 
-        internal Guid AdapterId => IdFor("adapter:" + Adapter.Id);
+        internal Guid AdapterId => IdFor(Adapter.Id);
         internal Guid ConnectionId => IdFor("connection:" + Adapter.Id);
 
         internal bool HasGateway => Adapter.GetIPProperties().GatewayAddresses.Any(g => !g.Address.Equals(System.Net.IPAddress.Any) && !g.Address.Equals(System.Net.IPAddress.IPv6Any));
 
         internal ConnectivityStates Connectivity => HasGateway ? ConnectivityStates.Internet : ConnectivityStates.Connected;
 
-        // Interface ids here are names such as eth0, so a stable Guid is derived from them.
+        // Interface ids here are names such as eth0, so a stable Guid is derived from them: the MD5
+        // of the UTF-8 text, as the service's NetworkMonitor derives an adapter id that is not a Guid.
         static Guid IdFor(string text)
         {
             using (var md5 = MD5.Create())

@@ -374,9 +374,9 @@ namespace BeltaLio
 					from Adapter in NetworkInterface.GetAllNetworkInterfaces()
 					where Adapter.OperationalStatus == OperationalStatus.Up && !ExcludedInterfaceTypes.Contains(Adapter.NetworkInterfaceType)
 					select Adapter;
-				// Network connections are joined to up adapters by adapter GUID. Guid.Parse throws
-				// on an adapter id that is not a GUID, which aborts the whole evaluation through
-				// the outer catch. GetConnectionSSID runs for every network, connection and
+				// Network connections are joined to up adapters by adapter GUID. An adapter id that
+				// is not a GUID (an interface name such as eth0) is joined by the GUID of the MD5 of
+				// its UTF-8 text. GetConnectionSSID runs for every network, connection and
 				// adapter combination before the join filter. The query is lazy and is
 				// re-enumerated by each Any, Where and foreach below, so native calls repeat on
 				// each pass.
@@ -385,7 +385,7 @@ namespace BeltaLio
 					from Connection in Network.Connections
 					from Adapter in Adapters
 					let SSID = GetConnectionSSID(Adapter)
-					let AdapterId = Guid.Parse(Adapter.Id)
+					let AdapterId = Guid.TryParse(Adapter.Id, out Guid ParsedId) ? ParsedId : new Guid(System.Security.Cryptography.MD5.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(Adapter.Id)))
 					where Connection.AdapterId == AdapterId
 					select new
 					{
