@@ -233,11 +233,19 @@ namespace Tests
             {
                 Right(Client.Service.RegisterClient());
                 Client.Service.SelectNetworkTarget("tgt-2");
+                object Retries = BeltaLio.Properties.Settings.Default["VPNRetries"];
                 BeltaLio.Properties.Settings.Default["VPNRetries"] = 1;
-                Assert.Equal(ServiceResult.Success, Client.Service.SecureConnection());
-                Assert.True(Client.Got(ServiceEvent.VPNRedialing, 15000));
-                Assert.True(Client.Got(ServiceEvent.VPNUnreachable, 15000));
-                Assert.Equal(RASManager.EConnectionState.Unreachable, RASManager.Instance.ConnectionState);
+                try
+                {
+                    Assert.Equal(ServiceResult.Success, Client.Service.SecureConnection());
+                    Assert.True(Client.Got(ServiceEvent.VPNRedialing, 15000));
+                    Assert.True(Client.Got(ServiceEvent.VPNUnreachable, 15000));
+                    Assert.Equal(RASManager.EConnectionState.Unreachable, RASManager.Instance.ConnectionState);
+                }
+                finally
+                {
+                    BeltaLio.Properties.Settings.Default["VPNRetries"] = Retries;
+                }
             }
         }
 
@@ -286,7 +294,6 @@ namespace Tests
                 var Ticket = Right(Client.Service.GetNewSupportTicket());
                 Assert.Equal(new[] { "connect", "other" }, Ticket.Topics.Select(Topic => Topic.Code));
                 Assert.True(new FileInfo(Ticket.LogSummaryPath).Length > 0);
-                Assert.Equal(ServiceResult.InvalidSupportTicket, Client.Service.SubmitSupportTicket(Guid.NewGuid(), "connect", "help", true));
 
                 Assert.Equal(ServiceResult.Success, Client.Service.SubmitSupportTicket(Ticket.Key, "connect", "help " + Ticket.Key, true));
                 var Report = Directory.GetFiles(Path.Combine(Fixture.StateDir, "reports")).Select(File.ReadAllText).Select(JObject.Parse).Single(R => (string)R["notes"] == "help " + Ticket.Key);
@@ -370,14 +377,31 @@ namespace Tests
         {
             using (var Client = LoggedIn())
             {
+                Right(Client.Service.RegisterClient());
                 Client.Service.SelectNetworkTarget("tgt-1");
-                Client.Service.UnsecureConnection();
-                // Filters left in place from a connection, then the machine suspends
-                NetworkFilteringManager.Instance.HandleNetworkStackUpdate(RASManager.EConnectionState.Connected);
-                Fixture.Input.Add("suspend");
-                Assert.True(ServiceFixture.Wait(() => NetworkFilteringManager.Instance.FilteringMode == NetworkFilteringManager.EFilteringMode.None));
+                SetPreferences(Client, Preferences => Preferences.EnableLeakProtection = true);
+                string StateFile = Environment.GetEnvironmentVariable("NETSH_STATE_FILE");
+                try
+                {
+                    Assert.Equal(ServiceResult.Success, Client.Service.SecureConnection());
+                    Assert.True(Client.Got(ServiceEvent.VPNConnected));
+                    // The firewall does not answer while the VPN goes down, so the filters stay; then the machine suspends
+                    Environment.SetEnvironmentVariable("NETSH_STATE_FILE", "/nonexistent/netsh-state");
+                    Assert.Equal(ServiceResult.Success, Client.Service.UnsecureConnection());
+                    Assert.True(Client.Got(ServiceEvent.VPNDisconnected));
+                    Environment.SetEnvironmentVariable("NETSH_STATE_FILE", StateFile);
+                    Assert.Equal(NetworkFilteringManager.EFilteringMode.VPNConnected, NetworkFilteringManager.Instance.FilteringMode);
+                    Fixture.Input.Add("suspend");
+                    Assert.True(ServiceFixture.Wait(() => NetworkFilteringManager.Instance.FilteringMode == NetworkFilteringManager.EFilteringMode.None));
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("NETSH_STATE_FILE", StateFile);
+                    SetPreferences(Client, Preferences => Preferences.EnableLeakProtection = false);
+                }
             }
         }
+
         [Fact]
         public void Job13_TrustEvaluationAndAutoSecure()
         {

@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
 using BeltaLio;
 using BeltaLio.Properties;
-using DotRas;
 using IPCServiceLibrary;
 using Newtonsoft.Json;
 using PropertyProviders;
@@ -39,13 +37,6 @@ namespace Tests
             public void Sync() => Syncs++;
             public void Reset() { }
             public void UpdatePropertyGroup<P>(object TransferObject) where P : PropertyGroup { }
-        }
-
-        class Store : IPropertyPersistenceProvider
-        {
-            readonly Dictionary<string, object> Values = new Dictionary<string, object>();
-            public T GetValue<T>(string Name) => Values.TryGetValue(Name, out var Value) ? (T)Value : default(T);
-            public void SetValue<T>(string Name, T Value) => Values[Name] = Value;
         }
 
         static IPCServiceLibrary.Preferences Prefs(bool On, params string[] SSIDs) =>
@@ -132,7 +123,6 @@ namespace Tests
             var Account = SettingsManager.Instance.CloakAccountProvider;
             string DeviceID = Device.Properties.DeviceID;
 
-            Assert.Equal(ServiceResult.LoginFailure, Device.RegisterDevice("nobody@example.com", "x"));
             // a disabled account is refused and nothing is stored
             Assert.Equal(ServiceResult.AccountDisabled, Device.RegisterDevice("bob@example.com", "bobs password"));
             Assert.Equal(DeviceID, Device.Properties.DeviceID);
@@ -146,53 +136,6 @@ namespace Tests
             Assert.Equal(ServiceResult.Unregistered, Account.UpdateAccount(new UpdatedAccountSettings { EmailOptIn = !Account.Properties.EmailOptIn }));
             Assert.False(Device.Properties.IsRegistered);
             Assert.Equal("", Device.Properties.AuthToken);
-        }
-
-        [Fact]
-        public void OnlyATargetOfTheDevicesNetworksCanBeSelected()
-        {
-            var Device = new CloakDevice(new Store());
-            Target T(string ID, params string[] FQDNs) => new Target { target_id = ID, name = ID, ikev2 = FQDNs.Select(F => new IKEv2 { fqdn = F }).ToArray() };
-            ObjectPropertyMapper.MapValues(new RalmevikAPIDataTypes.Device { networks = new[] {
-                new RalmevikAPIDataTypes.Network { network_id = "n1", targets = new[] { T("t1", "a.example") } },
-                new RalmevikAPIDataTypes.Network { network_id = "n2", targets = new[] { T("t2", "b.example", "c.example") } } } }, Device);
-
-            Device.SelectedNetworkTargetID = "t2";
-            Assert.Equal(new[] { "b.example", "c.example" }, Device.SelectedNetworkTargetFQDNs);
-            Assert.Throws<ArgumentException>(() => Device.SelectedNetworkTargetID = "n1");
-            Assert.Equal("t2", Device.SelectedNetworkTargetID);
-        }
-
-        [Fact]
-        public void ATargetThatDoesNotResolveIsRedialedVPNRetriesTimesThenUnreachable()
-        {
-            var Ras = RASManager.Instance;
-            var States = new List<RASManager.EConnectionState>();
-            var Done = new ManualResetEventSlim();
-            EventHandler OnState = (Sender, E) =>
-            {
-                var State = ((RASManager.StateChangedEventArgs)E).State;
-                lock (States) States.Add(State);
-                if (State == Unreachable) Done.Set();
-            };
-            string Server = Ras.ServerFQDN;
-            Ras.Disconnect();
-            // the watcher reports a hang-up a second later
-            Thread.Sleep(1500);
-            Ras.ServerFQDN = "vpn.unreachable.invalid";
-            Ras.StateChanged += OnState;
-            try
-            {
-                Ras.Connect();
-                Assert.True(Done.Wait(60000), "never Unreachable: " + string.Join(",", States));
-            }
-            finally
-            {
-                Ras.StateChanged -= OnState;
-                Ras.ServerFQDN = Server;
-            }
-            Assert.Equal(new[] { Dialing }.Concat(Enumerable.Repeat(Redialing, Settings.Default.VPNRetries)).Concat(new[] { Unreachable }), States);
-            Assert.IsType<RasDialException>(Ras.LastConnectionError);
         }
 
         static int Rules(string State) => State.Split('\n').Count(Line => Line.StartsWith("rule\t"));

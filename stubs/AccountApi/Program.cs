@@ -243,10 +243,7 @@ return 0;
             CertificateRequest csr;
             try
             {
-                string text = F("csr") ?? "";
-                csr = text.Contains("-----BEGIN")
-                    ? CertificateRequest.LoadSigningRequestPem(text, HashAlgorithmName.SHA256, signerSignaturePadding: RSASignaturePadding.Pkcs1)
-                    : CertificateRequest.LoadSigningRequest(Convert.FromBase64String(text), HashAlgorithmName.SHA256, signerSignaturePadding: RSASignaturePadding.Pkcs1);
+                csr = CertificateRequest.LoadSigningRequest(Convert.FromBase64String(F("csr") ?? ""), HashAlgorithmName.SHA256, signerSignaturePadding: RSASignaturePadding.Pkcs1);
             }
             catch (Exception e) when (e is FormatException or CryptographicException)
             {

@@ -1,6 +1,6 @@
 // Stand-in for Microsoft.AppCenter, Microsoft.AppCenter.Analytics and Microsoft.AppCenter.Crashes
-// (telemetry). It keeps the settings it is given and runs the crash-report callbacks for an
-// unhandled exception, but sends nothing anywhere.
+// (telemetry). It runs the crash-report callbacks for an unhandled exception, but keeps and sends
+// nothing.
 using System;
 using System.Linq;
 using Microsoft.AppCenter.Crashes;
@@ -9,11 +9,8 @@ namespace Microsoft.AppCenter
 {
     public static class AppCenter
     {
-        internal static string CountryCode;
-
         public static void SetCountryCode(string countryCode)
         {
-            CountryCode = countryCode;
         }
 
         public static void Start(string appSecret, params Type[] services)
@@ -40,25 +37,20 @@ namespace Microsoft.AppCenter.Crashes
 
     public class ErrorReport
     {
-        internal ErrorReport(Exception exception)
+        internal ErrorReport()
         {
-            Exception = exception;
         }
-
-        internal Exception Exception { get; }
     }
 
     public static class Crashes
     {
         static bool enabled;
-        internal static UserConfirmation? Confirmation;
 
         public static Func<bool> ShouldAwaitUserConfirmation { get; set; }
         public static Func<ErrorReport, bool> ShouldProcessErrorReport { get; set; }
 
         public static void NotifyUserConfirmation(UserConfirmation confirmation)
         {
-            Confirmation = confirmation;
         }
 
         internal static void Enable()
@@ -70,8 +62,7 @@ namespace Microsoft.AppCenter.Crashes
             {
                 // A report is prepared and the callbacks are asked, as the real service would;
                 // nothing is stored or sent.
-                var report = new ErrorReport(e.ExceptionObject as Exception);
-                if (ShouldProcessErrorReport?.Invoke(report) ?? true)
+                if (ShouldProcessErrorReport?.Invoke(new ErrorReport()) ?? true)
                     ShouldAwaitUserConfirmation?.Invoke();
             };
         }

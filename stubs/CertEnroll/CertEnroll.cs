@@ -3,7 +3,6 @@
 // machine-context request is placed, as Windows does, as a self-signed certificate with its
 // private key in the LocalMachine REQUEST store. Only the members the service calls.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using Org.BouncyCastle.Asn1;
@@ -41,11 +40,12 @@ namespace CERTENROLLLib
         void InitializeFromName(string name);
     }
 
+    // The provider choice is Windows' own; the key is always made with BouncyCastle.
     public class CCspInformationClass : CCspInformation
     {
-        internal string Name;
-
-        public void InitializeFromName(string name) => Name = name;
+        public void InitializeFromName(string name)
+        {
+        }
     }
 
     public interface CCspInformations
@@ -55,9 +55,9 @@ namespace CERTENROLLLib
 
     public class CCspInformationsClass : CCspInformations
     {
-        internal readonly List<CCspInformation> Items = new List<CCspInformation>();
-
-        public void Add(CCspInformation value) => Items.Add(value);
+        public void Add(CCspInformation value)
+        {
+        }
     }
 
     public interface CObjectId
@@ -91,11 +91,11 @@ namespace CERTENROLLLib
     public interface IX509PrivateKey
     {
         int Length { get; set; }
-        X509KeySpec KeySpec { get; set; }
-        X509PrivateKeyUsageFlags KeyUsage { get; set; }
-        bool MachineContext { get; set; }
-        CCspInformations CspInformations { get; set; }
-        X509PrivateKeyExportFlags ExportPolicy { get; set; }
+        X509KeySpec KeySpec { set; }
+        X509PrivateKeyUsageFlags KeyUsage { set; }
+        bool MachineContext { set; }
+        CCspInformations CspInformations { set; }
+        X509PrivateKeyExportFlags ExportPolicy { set; }
         void Create();
     }
 
@@ -104,11 +104,13 @@ namespace CERTENROLLLib
         internal AsymmetricCipherKeyPair KeyPair;
 
         public int Length { get; set; }
-        public X509KeySpec KeySpec { get; set; }
-        public X509PrivateKeyUsageFlags KeyUsage { get; set; }
-        public bool MachineContext { get; set; }
-        public CCspInformations CspInformations { get; set; }
-        public X509PrivateKeyExportFlags ExportPolicy { get; set; }
+
+        // A signing, exportable, machine-context RSA key is the only kind made here.
+        public X509KeySpec KeySpec { set { } }
+        public X509PrivateKeyUsageFlags KeyUsage { set { } }
+        public bool MachineContext { set { } }
+        public CCspInformations CspInformations { set { } }
+        public X509PrivateKeyExportFlags ExportPolicy { set { } }
 
         /// <summary>Generates an RSA key pair of Length bits.</summary>
         public void Create()

@@ -55,7 +55,6 @@ namespace DotRas
         [DataMember] public Guid Id { get; private set; }
         [DataMember] public string Name { get; private set; }
         [DataMember] public string PhoneNumber { get; set; }
-        [DataMember] private RasVpnStrategy VpnStrategy { get; set; }
         [DataMember] public RasDevice Device { get; set; }
         [DataMember] public int NetworkOutageTime { get; set; }
         [DataMember] public RasNetworkProtocols NetworkProtocols { get; private set; } = new RasNetworkProtocols();
@@ -68,8 +67,9 @@ namespace DotRas
         // The phone book file the entry was added to or read from.
         internal string PhoneBookPath;
 
+        // IKEv2 is the only strategy there is here.
         public static RasEntry CreateVpnEntry(string name, string serverAddress, RasVpnStrategy strategy, RasDevice device) =>
-            new RasEntry { Id = Guid.NewGuid(), Name = name, PhoneNumber = serverAddress, VpnStrategy = strategy, Device = device };
+            new RasEntry { Id = Guid.NewGuid(), Name = name, PhoneNumber = serverAddress, Device = device };
 
         /// <summary>Writes the entry back to its phone book.</summary>
         public bool Update()

@@ -30,8 +30,14 @@ namespace BeltaLio
                 // dependency on a manual or stopped service could block this service from
                 // starting.
                 bool IsRasManAutomatic = false;
-                try { IsRasManAutomatic = ServiceController.GetServices().Where(x => x.ServiceName == "RasMan" && x.StartType == ServiceStartMode.Automatic && x.Status == ServiceControllerStatus.Running).Any(); }
-                catch (System.NotImplementedException) { } // The service list cannot be read (Mono): the delayed start below applies
+                try
+                {
+                    IsRasManAutomatic = ServiceController.GetServices().Where(x => x.ServiceName == "RasMan" && x.StartType == ServiceStartMode.Automatic && x.Status == ServiceControllerStatus.Running).Any();
+                }
+                catch (System.NotImplementedException)
+                {
+                    // The service list cannot be read (Mono): the delayed start below applies
+                }
                 if (IsRasManAutomatic)
                 {
                     // RAS Connection Manager starts automatically and is running - depend on it
