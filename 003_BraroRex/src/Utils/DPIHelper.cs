@@ -8,13 +8,13 @@ namespace BraroRex.Utils
         private const int LOGPIXELSX = 88;
 
         [DllImport("user32.dll")]
-        private static extern IntPtr GetDC(IntPtr hWnd);
+        private static extern IntPtr GetDC(IntPtr HWnd);
 
         [DllImport("user32.dll")]
-        private static extern int ReleaseDC(IntPtr hWnd, IntPtr hDC);
+        private static extern int ReleaseDC(IntPtr HWnd, IntPtr HDC);
 
         [DllImport("gdi32.dll")]
-        private static extern int GetDeviceCaps(IntPtr hDC, int nIndex);
+        private static extern int GetDeviceCaps(IntPtr HDC, int Index);
 
         /// <summary>
         /// Display scale of the screen: its horizontal DPI over 96, e.g. 1.5 at 144 DPI.

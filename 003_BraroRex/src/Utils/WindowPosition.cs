@@ -10,11 +10,11 @@ namespace BraroRex.Utils
         /// the corner of the work area next to the taskbar's notification area. The taskbar is
         /// found by the side where the work area leaves room for it (bottom and right by default).
         /// </summary>
-        public static Point GetWindowPosition(TaskbarIcon icon, int popupWidth, int popupHeight, double dpiFactor)
+        public static Point GetWindowPosition(TaskbarIcon Icon, int PopupWidth, int PopupHeight, double DPIFactor)
         {
             Rect WorkArea = SystemParameters.WorkArea;
-            double X = WorkArea.Left > 0 ? WorkArea.Left * dpiFactor : WorkArea.Right * dpiFactor - popupWidth;
-            double Y = WorkArea.Top > 0 ? WorkArea.Top * dpiFactor : WorkArea.Bottom * dpiFactor - popupHeight;
+            double X = WorkArea.Left > 0 ? WorkArea.Left * DPIFactor : WorkArea.Right * DPIFactor - PopupWidth;
+            double Y = WorkArea.Top > 0 ? WorkArea.Top * DPIFactor : WorkArea.Bottom * DPIFactor - PopupHeight;
             return new Point(X, Y);
         }
     }

@@ -9,8 +9,6 @@ namespace BraroRex.ViewModels
     /// </summary>
     public class MenuItemViewModel : ObservableObject
     {
-        private bool _IsChecked;
-
         public string ID { get; set; }
 
         public string Header { get; set; }
@@ -22,13 +20,18 @@ namespace BraroRex.ViewModels
         /// </summary>
         public bool IsChecked
         {
-            get { return _IsChecked; }
+            get
+            {
+                return _IsChecked;
+            }
+
             set
             {
                 _IsChecked = value;
-                OnPropertyChanged();
+                OnPropertyChanged(nameof(IsChecked));
             }
         }
+        private bool _IsChecked;
 
         public ICommand Command { get; set; }
 

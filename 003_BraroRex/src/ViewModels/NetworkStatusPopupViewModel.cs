@@ -376,6 +376,9 @@ namespace BraroRex.ViewModels
                 case "IsServiceConnected": // intentional fall through
                 case "IsServiceFaulted":
                     SetServiceState();
+                    // A registration maps its status silently, so the state and message are read here.
+                    SetState();
+                    this.ConnectionMessageService.ConnectionMessage = GetConnectionMessage();
                     // The rebuild goes through RunUIAction because it mutates a collection bound
                     // to the view.
                     App.Current.RunUIAction(() =>

@@ -574,6 +574,8 @@ namespace BraroRex.ViewModels
                 // ignores writes until initialized. Only the first registration takes this branch;
                 // later ones only re-map values.
                 IsServiceConnected = true;
+                // The sign-in and status panels bind to IsLoggedIn, which the mapping set silently.
+                OnPropertyChanged(nameof(IsLoggedIn));
             }
         }
 

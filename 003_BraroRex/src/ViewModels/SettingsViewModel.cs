@@ -27,12 +27,6 @@ namespace BraroRex.ViewModels
         private bool IsEditing;
         private SupportTicket Ticket;
 
-        private string _Email;
-        private bool _EmailOptIn;
-        private List<Topic> _Topics;
-        private string _Notes;
-        private ServiceResult? _LastResult;
-
         public SettingsViewModel()
         {
             Networks = new NetworksViewModel(this);
@@ -43,25 +37,58 @@ namespace BraroRex.ViewModels
 
         public NetworksViewModel Networks { get; }
 
-        public ServiceModel ServiceModel => ViewModelLocator.ServiceModel;
+        public ServiceModel ServiceModel
+        {
+            get
+            {
+                return ViewModelLocator.ServiceModel;
+            }
+        }
 
         public string Email
         {
-            get => _Email;
-            set { _Email = value; OnPropertyChanged(); }
+            get
+            {
+                return _Email;
+            }
+
+            set
+            {
+                _Email = value;
+                OnPropertyChanged(nameof(Email));
+            }
         }
+        private string _Email;
 
         public bool EmailOptIn
         {
-            get => _EmailOptIn;
-            set { _EmailOptIn = value; OnPropertyChanged(); }
+            get
+            {
+                return _EmailOptIn;
+            }
+
+            set
+            {
+                _EmailOptIn = value;
+                OnPropertyChanged(nameof(EmailOptIn));
+            }
         }
+        private bool _EmailOptIn;
 
         public List<Topic> Topics
         {
-            get => _Topics;
-            set { _Topics = value; OnPropertyChanged(); }
+            get
+            {
+                return _Topics;
+            }
+
+            set
+            {
+                _Topics = value;
+                OnPropertyChanged(nameof(Topics));
+            }
         }
+        private List<Topic> _Topics;
 
         /// <summary>
         /// ID of the selected topic.
@@ -70,9 +97,18 @@ namespace BraroRex.ViewModels
 
         public string Notes
         {
-            get => _Notes;
-            set { _Notes = value; OnPropertyChanged(); }
+            get
+            {
+                return _Notes;
+            }
+
+            set
+            {
+                _Notes = value;
+                OnPropertyChanged(nameof(Notes));
+            }
         }
+        private string _Notes;
 
         public bool SubmitLogs { get; set; } = true;
 
@@ -81,20 +117,43 @@ namespace BraroRex.ViewModels
         /// </summary>
         public ServiceResult? LastResult
         {
-            get => _LastResult;
-            set { _LastResult = value; OnPropertyChanged(); }
+            get
+            {
+                return _LastResult;
+            }
+
+            set
+            {
+                _LastResult = value;
+                OnPropertyChanged(nameof(LastResult));
+            }
         }
+        private ServiceResult? _LastResult;
 
         public bool CheckForUpdates
         {
-            get => Properties.Settings.Default.CheckForUpdates;
-            set => App.Current.SetUpdateSettings(value, Properties.Settings.Default.UpdateCheckIntervalInMinutes);
+            get
+            {
+                return Properties.Settings.Default.CheckForUpdates;
+            }
+
+            set
+            {
+                App.Current.SetUpdateSettings(value, Properties.Settings.Default.UpdateCheckIntervalInMinutes);
+            }
         }
 
         public int UpdateCheckIntervalInMinutes
         {
-            get => Properties.Settings.Default.UpdateCheckIntervalInMinutes;
-            set => App.Current.SetUpdateSettings(Properties.Settings.Default.CheckForUpdates, value);
+            get
+            {
+                return Properties.Settings.Default.UpdateCheckIntervalInMinutes;
+            }
+
+            set
+            {
+                App.Current.SetUpdateSettings(Properties.Settings.Default.CheckForUpdates, value);
+            }
         }
 
         /// <summary>

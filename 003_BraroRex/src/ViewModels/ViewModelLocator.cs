@@ -5,14 +5,16 @@ namespace BraroRex.ViewModels
     /// </summary>
     public static class ViewModelLocator
     {
-        private static ServiceModel _ServiceModel;
-
         /// <summary>
         /// Created on first use, because the ServiceModel constructor needs App.Current.IPCService.
         /// </summary>
         public static ServiceModel ServiceModel
         {
-            get { return _ServiceModel ?? (_ServiceModel = new ServiceModel()); }
+            get
+            {
+                return _ServiceModel ?? (_ServiceModel = new ServiceModel());
+            }
         }
+        private static ServiceModel _ServiceModel;
     }
 }

@@ -14,9 +14,9 @@ namespace BraroRex.Views.Slides
         /// </summary>
         private readonly Action _showOnboardingAction;
 
-        public Welcome(Action showOnboarding)
+        public Welcome(Action ShowOnboarding)
         {
-            _showOnboardingAction = showOnboarding;
+            _showOnboardingAction = ShowOnboarding;
             InitializeComponent();
         }
 
