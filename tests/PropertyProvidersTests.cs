@@ -69,7 +69,8 @@ namespace Tests
             Assert.Empty(Events);
             Group.Name = "new";
             Group.Items = List("a", "c");
-            Assert.Equal(new[] { "changing Name old>new now old", "changed Name now new", "changing Items > now new", "changed Items now new" }, Events);
+            Group.Items = null;
+            Assert.Equal(new[] { "changing Name old>new now old", "changed Name now new", "changing Items > now new", "changed Items now new", "changing Items > now new", "changed Items now new" }, Events);
         }
     }
 }

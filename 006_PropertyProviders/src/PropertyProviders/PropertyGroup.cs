@@ -57,8 +57,8 @@ namespace PropertyProviders
         {
             T Setting = PersistentProvider.GetValue<T>(PropertyName);
             // Lists are compared by content, not by reference. Any other value, including a null
-            // stored value, goes through object.Equals.
-            bool Changed = Setting is IList ? !AreListsEquivalent(Setting as IList, Value as IList) : !object.Equals(Setting, Value);
+            // stored or new value, goes through object.Equals.
+            bool Changed = Setting is IList && Value is IList ? !AreListsEquivalent(Setting as IList, Value as IList) : !object.Equals(Setting, Value);
             if (Changed)
             {
                 // Changing is raised before the write, so listeners can still read the old value

@@ -26,7 +26,7 @@ namespace PropertyProviders
         /// </summary>
         private static string GetFriendlyName(Type type)
         {
-            return string.Format(
+            return !type.IsGenericType ? type.Name : string.Format(
                 "{0}<{1}>",
                 type.Name.Split('`')[0],
                 String.Join(", ", type.GetGenericArguments().Select(x => GetFriendlyName(x)))
