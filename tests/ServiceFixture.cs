@@ -9,6 +9,7 @@ using System.Net.Sockets;
 using System.ServiceModel;
 using System.Threading;
 using BeltaLio;
+using CERTENROLLLib;
 using IPCServiceLibrary;
 using Xunit;
 
@@ -58,7 +59,8 @@ namespace Tests
             Listener.Stop();
             Api = Process.Start(new ProcessStartInfo("dotnet", $"\"{Root}/stubs/AccountApi/bin/Debug/net10.0/AccountApi.dll\" --port {Port} --data \"{Root}/stubs/AccountApi/sample-data.json\" --state \"{StateDir}\"")
             { UseShellExecute = false, RedirectStandardOutput = true });
-            Api.OutputDataReceived += delegate { }; // its request lines are read, so that it never blocks on a full pipe
+            // its request lines are read, so that it never blocks on a full pipe, and the certificate requests counted
+            Api.OutputDataReceived += (Sender, Line) => { if (Line.Data?.StartsWith("POST /api/client/device/cert/") == true) Interlocked.Increment(ref CertificateRequests); };
             Api.BeginOutputReadLine();
             Assert.True(Wait(() => { try { new TcpClient("127.0.0.1", Port).Close(); return true; } catch (SocketException) { return false; } }, 20000), "API stand-in did not start");
 
@@ -71,11 +73,31 @@ namespace Tests
             }
             Settings.Save();
             Settings["APIAddress"] = $"http://127.0.0.1:{Port}/";
+            LeaveStaleRequests();
             Console.SetIn(new LineReader(Input));
             // ExecuteAssembly also makes BeltaLio.exe this domain's entry assembly, which ApplicationSettings.AppVersion reads
             Host = new Thread(() => AppDomain.CurrentDomain.ExecuteAssembly(typeof(Service).Assembly.Location)) { IsBackground = true };
             Host.Start();
             Assert.True(Wait(() => Service.IsFaulted || Service.CloakNetworkStatus != CloakNetworkStatus.Indeterminate, 30000), "service did not start");
+        }
+
+        public int CertificateRequests;
+
+        /// <summary>Pending requests that earlier runs made and left in the REQUEST store, as one that failed after making its request does.</summary>
+        static void LeaveStaleRequests()
+        {
+            for (int i = 0; i < 9; i++)
+            {
+                var Key = new CX509PrivateKeyClass { Length = 1024 };
+                Key.Create();
+                var Request = new CX509CertificateRequestPkcs10Class { HashAlgorithm = new CObjectIdClass(), Subject = new CX500DistinguishedNameClass() };
+                Request.InitializeFromPrivateKey(X509CertificateEnrollmentContext.ContextMachine, Key, string.Empty);
+                Request.HashAlgorithm.InitializeFromAlgorithmName(ObjectIdGroupId.XCN_CRYPT_HASH_ALG_OID_GROUP_ID, ObjectIdPublicKeyFlags.XCN_CRYPT_OID_INFO_PUBKEY_ANY, AlgorithmFlags.AlgorithmFlagsNone, "SHA256");
+                Request.Subject.Encode("CN=Cloak CSR", X500NameFlags.XCN_CERT_NAME_STR_NONE);
+                var Enrollment = new CX509EnrollmentClass();
+                Enrollment.InitializeFromRequest(Request);
+                Enrollment.CreateRequest(EncodingType.XCN_CRYPT_STRING_BASE64);
+            }
         }
 
         /// <summary>The stand-in's state file, which it reads again for each request.</summary>

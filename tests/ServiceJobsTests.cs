@@ -95,6 +95,10 @@ namespace Tests
             Assert.True(NetworkMonitor.Instance.IsInternetConnected);
             Assert.Equal(Wired, NetworkMonitor.Instance.NetworkConnections.Select(Connection => Connection.Name));
             Assert.Equal(SettingsManager.Instance.CloakPreferencesProvider.Properties.TrustNonWiFiNetworks ? CloakNetworkStatus.SafeDisconnected : CloakNetworkStatus.UnsafeDisconnected, Service.CloakNetworkStatus);
+            // The saved key is that of the request just made, not of one an earlier run left in the store (see ServiceFixture)
+            var Key = new System.Security.Cryptography.X509Certificates.X509Certificate2(Convert.FromBase64String(BeltaLio.Properties.Settings.Default.Key), "PFX_PASSWORD_PLACEHOLDER");
+            var Request = new Org.BouncyCastle.Pkcs.Pkcs10CertificationRequest(Convert.FromBase64String(BeltaLio.Properties.Settings.Default.CSR));
+            Assert.Equal(Request.GetCertificationRequestInfo().SubjectPublicKeyInfo.PublicKeyData.GetBytes(), Key.GetPublicKey());
         }
 
         [Fact]
@@ -241,6 +245,14 @@ namespace Tests
                     Assert.True(Client.Got(ServiceEvent.VPNRedialing, 15000));
                     Assert.True(Client.Got(ServiceEvent.VPNUnreachable, 15000));
                     Assert.Equal(RASManager.EConnectionState.Unreachable, RASManager.Instance.ConnectionState);
+
+                    // Stop while a failed redial waits before the next: no redial follows
+                    BeltaLio.Properties.Settings.Default["VPNRetries"] = 5;
+                    Assert.Equal(ServiceResult.Success, Client.Service.SecureConnection());
+                    Assert.True(ServiceFixture.Wait(() => RASManager.Instance.ConnectionState == RASManager.EConnectionState.Redialing && RASManager.Instance.LastConnectionError != null, 15000));
+                    Assert.Equal(ServiceResult.Success, Client.Service.UnsecureConnection());
+                    lock (Client.Events) Client.Events.Clear();
+                    Assert.False(Client.Got(ServiceEvent.VPNRedialing, 3000));
                 }
                 finally
                 {
@@ -351,7 +363,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job12c_DeferredCertificateRequestRetried()
+        public void Job12c_DeferredCertificateRequestRetriedOncePerPeriod()
         {
             using (var Client = new Client())
             {
@@ -363,9 +375,13 @@ namespace Tests
                 Assert.Equal(ServiceResult.Success, Client.Service.Login("alice@example.com", "correct horse"));
                 Assert.Null(StoredDevice["certs"]["net-2"]);
                 // With SyncLock held no settings sync refreshes the networks (which would ask again), so only the
-                // certificate manager's retry of deferred requests (every 30 s) can get the certificate
+                // certificate manager's retry of deferred requests (one try every 30 s) can get the certificate
                 Assert.True(Locked(() =>
                 {
+                    int Asked = Fixture.CertificateRequests;
+                    Assert.True(ServiceFixture.Wait(() => Fixture.CertificateRequests > Asked, 40000));
+                    System.Threading.Thread.Sleep(3000);
+                    Assert.Equal(Asked + 1, Fixture.CertificateRequests);
                     EditState(State => State["accounts"][0]["networks"][1]["is_authorized"] = true);
                     return ServiceFixture.Wait(() => StoredDevice["certs"]["net-2"] != null, 40000);
                 }));
@@ -373,30 +389,27 @@ namespace Tests
         }
 
         [Fact]
-        public void Job12d_SuspendRelaxesFilters()
+        public void Job12d_SuspendTakesTheTunnelDownAndResumeBringsItBack()
         {
             using (var Client = LoggedIn())
             {
                 Right(Client.Service.RegisterClient());
                 Client.Service.SelectNetworkTarget("tgt-1");
                 SetPreferences(Client, Preferences => Preferences.EnableLeakProtection = true);
-                string StateFile = Environment.GetEnvironmentVariable("NETSH_STATE_FILE");
                 try
                 {
                     Assert.Equal(ServiceResult.Success, Client.Service.SecureConnection());
                     Assert.True(Client.Got(ServiceEvent.VPNConnected));
-                    // The firewall does not answer while the VPN goes down, so the filters stay; then the machine suspends
-                    Environment.SetEnvironmentVariable("NETSH_STATE_FILE", "/nonexistent/netsh-state");
-                    Assert.Equal(ServiceResult.Success, Client.Service.UnsecureConnection());
-                    Assert.True(Client.Got(ServiceEvent.VPNDisconnected));
-                    Environment.SetEnvironmentVariable("NETSH_STATE_FILE", StateFile);
                     Assert.Equal(NetworkFilteringManager.EFilteringMode.VPNConnected, NetworkFilteringManager.Instance.FilteringMode);
                     Fixture.Input.Add("suspend");
-                    Assert.True(ServiceFixture.Wait(() => NetworkFilteringManager.Instance.FilteringMode == NetworkFilteringManager.EFilteringMode.None));
+                    Assert.True(ServiceFixture.Wait(() => RASManager.Instance.ConnectionState == RASManager.EConnectionState.Disconnected && NetworkFilteringManager.Instance.FilteringMode == NetworkFilteringManager.EFilteringMode.None));
+                    lock (Client.Events) Client.Events.Clear();
+                    Fixture.Input.Add("resume");
+                    Assert.True(Client.Got(ServiceEvent.VPNConnected));
+                    Assert.Equal(ServiceResult.Success, Client.Service.UnsecureConnection());
                 }
                 finally
                 {
-                    Environment.SetEnvironmentVariable("NETSH_STATE_FILE", StateFile);
                     SetPreferences(Client, Preferences => Preferences.EnableLeakProtection = false);
                 }
             }

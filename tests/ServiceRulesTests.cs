@@ -106,7 +106,7 @@ namespace Tests
             Assert.Equal("WebServiceHttpError: ServiceUnavailable", WebServiceError.Create(HttpFault(WebExceptionStatus.ConnectFailure)).ToString());
             Assert.Equal("WebServiceHttpError: RequestTimeout", WebServiceError.Create(HttpFault(WebExceptionStatus.Timeout)).ToString());
             Assert.IsType<WebServiceException>(WebServiceError.Create(HttpFault(WebExceptionStatus.TrustFailure)));
-            Assert.IsType<WebServiceException>(WebServiceError.Create(new TaskCanceledException()));
+            Assert.Equal("WebServiceHttpError: RequestTimeout", WebServiceError.Create(new TaskCanceledException()).ToString());
             Assert.True(((WebServiceHttpError)WebServiceError.Create(HttpFault(WebExceptionStatus.NameResolutionFailure))).IsTransient);
 
             var Unauthorised = (WebServiceHttpError)WebServiceError.Create(HttpStatusCode.Unauthorized);

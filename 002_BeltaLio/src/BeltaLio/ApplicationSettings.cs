@@ -22,11 +22,12 @@ namespace BeltaLio
         {
             get
             {
-                // Information is the fallback when the setting is empty or not an enum name;
-                // Enum.TryParse writes default(LogEventLevel), which is Verbose, on failure, so
-                // the fallback does not survive a bad setting.
-                LogEventLevel level = LogEventLevel.Information;
-                Enum.TryParse(BeltaLio.Properties.Settings.Default.MinimumLoggingLevel, out level);
+                // Information is the fallback when the setting is empty or not an enum name.
+                LogEventLevel level;
+                if (!Enum.TryParse(BeltaLio.Properties.Settings.Default.MinimumLoggingLevel, out level))
+                {
+                    level = LogEventLevel.Information;
+                }
                 return level;
             }
         }

@@ -150,17 +150,17 @@ namespace BeltaLio
         public void Stop()
         {
             // Taking the lock waits for any sync pass in progress to finish before the terminate
-            // signal is sent.
+            // signal is sent. The join is outside the lock, so a pass that is just starting can
+            // take it, finish and see the signal.
             lock (SyncThreadLock)
             {
-                if (SyncThread != null)
-                {
-                    // Terminate background thread
-                    SyncTerminate.Set();
-
-                    // If failure state, don't wait too long before exiting
-                    SyncThread.Join(State == EState.Error ? ErrorStopTimeout : -1);
-                }
+                // Terminate background thread
+                SyncTerminate.Set();
+            }
+            if (SyncThread != null)
+            {
+                // If failure state, don't wait too long before exiting
+                SyncThread.Join(State == EState.Error ? ErrorStopTimeout : -1);
             }
         }
 
@@ -186,9 +186,10 @@ namespace BeltaLio
                         {
                             Log.Debug("Processing {Count} deferred network certificate requests", DeferredNetworksToRenew.Count);
 
-                            // Retried items that defer again are put back on this same queue, so
-                            // the loop can run until retries reach 10 or one retry gives false.
-                            while (DeferredNetworksToRenew.Count > 0)
+                            // Only the items queued before this pass are tried; one that defers
+                            // again is put back on the queue for the next period, until its tries
+                            // reach 10.
+                            for (int Pending = DeferredNetworksToRenew.Count; Pending > 0; Pending--)
                             {
                                 DeferredNetwork Network = DeferredNetworksToRenew.Dequeue();
                                 // False means the retry limit was reached or a hard failure
@@ -340,7 +341,7 @@ namespace BeltaLio
                 // Delay on all but the first try
                 if (network.RetryCounter > 0)
                 {
-                    // One second between deferred retries, so a queue of n retries can hold the
+                    // One second between deferred retries, so a queue of n items can hold the
                     // lock for about n seconds.
                     Thread.Sleep(1000);
                 }
@@ -435,15 +436,16 @@ namespace BeltaLio
                 {
                     store.Open(OpenFlags.ReadWrite | OpenFlags.OpenExistingOnly);
                     // Matched by subject name containing the common name; if earlier runs left
-                    // entries behind, collection[0] may not be the request just made.
+                    // entries behind, the request just made is the one whose public key the CSR
+                    // holds.
                     X509Certificate2Collection collection = store.Certificates.Find(X509FindType.FindBySubjectName, CSRCommonName, false);
+                    string CSRHex = BitConverter.ToString(Convert.FromBase64String(Settings.Default.CSR));
+                    // Export key from certificate in store
+                    X509Certificate2 cert = collection.Cast<X509Certificate2>().FirstOrDefault(Request => CSRHex.Contains(BitConverter.ToString(Request.GetPublicKey())));
 
                     Log.Debug(String.Format("Found {0} {1} certificates", collection.Count, CSRCommonName));
-                    if (collection.Count > 0)
+                    if (cert != null)
                     {
-                        // Export key from certificate in store
-                        X509Certificate2 cert = collection[0];
-
                         Log.Debug("Exporting private key");
                         // PFX export is protected by the password CachedCertificate uses when it
                         // imports the key again.

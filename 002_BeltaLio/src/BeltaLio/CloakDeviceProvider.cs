@@ -66,7 +66,9 @@ namespace BeltaLio
             {
                 // Reads the computer name from WMI first. Any failure, including an empty result
                 // where First throws, falls through to the catch block.
-                using (ManagementObject mo = new ManagementObjectSearcher("select * from Win32_OperatingSystem").Get().Cast<ManagementObject>().First())
+                using (ManagementObjectSearcher Searcher = new ManagementObjectSearcher("select * from Win32_OperatingSystem"))
+                using (ManagementObjectCollection Results = Searcher.Get())
+                using (ManagementObject mo = Results.Cast<ManagementObject>().First())
                 {
                     return (string)mo["CSName"];
                 }

@@ -116,11 +116,11 @@ namespace BeltaLio
                     // Remove on a missing key just returns false, so a session that never
                     // registered, or one closed twice, is harmless here.
                     ConnectedClients.Remove(SessionId);
-                }
 
-                // This read happens outside the lock, so a registration or closure on another
-                // channel can change the dictionary between the Remove above and this check.
-                HasConnectedClients = ConnectedClients.Any();
+                    // Read under the lock, so a registration or closure on another channel
+                    // cannot change the dictionary between the Remove above and this check.
+                    HasConnectedClients = ConnectedClients.Any();
+                }
 
                 // De-register handler when it's no longer needed
                 ((ICommunicationObject)ClientChannel).Closing -= Channel_Closing;
@@ -404,12 +404,12 @@ namespace BeltaLio
                         // session reaches the outer catch and returns Failure, with its callback
                         // already in the dictionary.
                         ConnectedClients.Add(SessionId, ClientCallbackChannel);
-                    }
 
-                    // Set after the lock is released; the setter raises HasConnectedClientsChanged
-                    // only when the value flips, so the first client raises it with true and later
-                    // ones raise nothing.
-                    HasConnectedClients = ConnectedClients.Any();
+                        // Set under the lock; the setter raises HasConnectedClientsChanged only
+                        // when the value flips, so the first client raises it with true and later
+                        // ones raise nothing.
+                        HasConnectedClients = ConnectedClients.Any();
+                    }
 
                     // Register handler for channel closure
                     ((ICommunicationObject)OperationContext.Current.Channel).Closing += Channel_Closing;

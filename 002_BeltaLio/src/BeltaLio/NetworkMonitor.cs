@@ -91,10 +91,9 @@ namespace BeltaLio
 				if (obj == null)
 					return false;
 
-				// Two connections count as equal here when their hash codes match. The hash covers
-				// Name, SSID, ConnectionType, TrustLevel and IsPrimary; ConnectionId is not part
-				// of equality.
-				return obj.GetHashCode() == GetHashCode();
+				// Equality covers Name, SSID, ConnectionType, TrustLevel and IsPrimary;
+				// ConnectionId is not part of it.
+				return Equals(obj as NetworkConnection);
 			}
 
 			public override int GetHashCode()
@@ -493,10 +492,11 @@ namespace BeltaLio
 					Log.Debug("Trusted: DorteMex connection detected.");
 					TrustLevel = ETrustLevel.Trusted;
 				}
-				// The final level depends on whether any Internet-connected untrusted connection
-				// remains. If one does, a connected priority network still yields Trusted. If none
-				// remains, including when the set is empty, the result is Trusted.
-				if (RemainingUntrustedConnections.Any())
+				// Without the own VPN, the final level depends on whether any Internet-connected
+				// untrusted connection remains. If one does, a connected priority network still
+				// yields Trusted. If none remains, including when the set is empty, the result is
+				// Trusted.
+				else if (RemainingUntrustedConnections.Any())
 				{
 					Log.Debug("Untrusted: untrusted networks detected");
 
@@ -618,7 +618,7 @@ namespace BeltaLio
 
 					var TrustedConnections = from Connection in NetworkConnections
 											 where Connection.TrustLevel != NetworkConnection.ETrustLevel.Untrusted
-											 orderby Connection.TrustLevel, Connection.ConnectionType descending
+											 orderby Connection.TrustLevel, Connection.ConnectionType
 											 select Connection;
 
 					if (TrustedConnections.Any())
@@ -765,7 +765,7 @@ namespace BeltaLio
 				RegistrySecurity registrySecurity;
 				using (RegistryKey regKey = Registry.LocalMachine.OpenSubKey(NLAWizardKey, false))
 				{
-					registrySecurity = Registry.LocalMachine.OpenSubKey(NLAWizardKey).GetAccessControl();
+					registrySecurity = regKey.GetAccessControl();
 				}
 
 				RegistryAccessRule rule = new RegistryAccessRule(securityPrincipal,

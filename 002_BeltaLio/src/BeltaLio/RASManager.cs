@@ -110,7 +110,7 @@ namespace BeltaLio
 
             // The dialer is only replaced while no connection is active and a recreate was asked
             // for; otherwise an existing dialer is kept as is.
-            if (Dialer != null && (ConnectionState == EConnectionState.Disconnected || ConnectionState == EConnectionState.Unreachable) && forceRecreate)
+            if (Dialer != null && ConnectionState != EConnectionState.Connected && forceRecreate)
             {
                 Dialer.StateChanged -= Dialer_StateChanged;
                 Dialer.DialCompleted -= Dialer_DialCompleted_Wrapper;
@@ -322,7 +322,7 @@ namespace BeltaLio
                             // The condition is rechecked after the delay because Disconnect may
                             // have run while waiting; a redial here must not override a user
                             // disconnect still being processed.
-                            if (InternalConnectionState == EInternalConnectionState.RemainConnected || ConnectionState == EConnectionState.Disconnected)
+                            if (InternalConnectionState == EInternalConnectionState.RemainConnected && ConnectionState != EConnectionState.Disconnected)
                             {
                                 Redial();
                             }
@@ -658,10 +658,10 @@ namespace BeltaLio
                     using (CancellationTokenSource cts = new CancellationTokenSource(2000))
                     {
                         Log.Debug("Dialer is busy. Waiting.");
-                        // The busy wait ends through the 2000 ms token, whose cancelled delay
-                        // breaks the loop, so DialAsync may still be called while the dialer
-                        // reports busy.
-                        while (Dialer.IsBusy || (!cts.IsCancellationRequested || !Cancel))
+                        // The wait ends when the dialer is idle, on a cancel, or through the 2000 ms
+                        // token, whose cancelled delay breaks the loop, so DialAsync may still be
+                        // called while the dialer reports busy.
+                        while (Dialer.IsBusy && !Cancel)
                         {
                             try
                             {

@@ -30,6 +30,7 @@ namespace BeltaLio
         private static CloakNetworkStatus _CloakNetworkStatus;
         private static string TemporaryTrustedSSID;
         private static BackgroundWorker ClientDisconnectionWorker;
+        private static bool ReconnectOnResume;
         private const int ClientDisconnectionDelay = 30000;
 
         /// <summary>
@@ -190,10 +191,11 @@ namespace BeltaLio
             // Check for disconnection and relax filters
             if (PowerEventArguments.EventCode == Topshelf.PowerEventCode.Suspend)
             {
-                // Only acts when RAS already reports Disconnected. A live connection is left as it
-                // is across sleep.
-                if (RASManager.Instance.ConnectionState == RASManager.EConnectionState.Disconnected)
+                // A live or dialing connection is taken down before sleep and brought up again on
+                // resume.
+                if (RASManager.Instance.ConnectionState != RASManager.EConnectionState.Disconnected)
                 {
+                    ReconnectOnResume = RASManager.Instance.ConnectionState != RASManager.EConnectionState.Unreachable;
                     RASManager.Instance.Disconnect();
 
                     // Ensure that KillSwitch filters are RASFWRUN_LEAK_PREVENTION (relaxed)
@@ -211,6 +213,11 @@ namespace BeltaLio
                 // Resume reconfigures the dialer so that certificates or credentials changed while
                 // asleep are picked up before the next dial.
                 RASManager.Instance.ConfigureRasDialer(false);
+                if (ReconnectOnResume)
+                {
+                    ReconnectOnResume = false;
+                    RASManager.Instance.Connect();
+                }
             }
 
             return true;

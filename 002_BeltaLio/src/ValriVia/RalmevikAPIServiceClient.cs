@@ -53,6 +53,8 @@ namespace ValriVia
             {
                 var TCE = (System.Threading.Tasks.TaskCanceledException)e;
                 var CT = TCE.CancellationToken;
+                // HttpClient's own timeout ends the request with a cancelled task.
+                return WebServiceError.Create(HttpStatusCode.RequestTimeout);
             }
 
             return new WebServiceException(e);
@@ -270,9 +272,9 @@ namespace ValriVia
             }
             catch (Exception E)
             {
-                // A deserialization or read failure is reported only by the response's status
-                // code, so a failed parse of a 200 reports OK as the error.
-                ret = WebServiceError.Create(Response.StatusCode);
+                // A deserialization or read failure is reported, and logged, as the exception.
+                ret = WebServiceError.Create(E);
+                ret.Log("reading " + Response.RequestMessage.RequestUri.ToString());
             }
             return ret;
         }
