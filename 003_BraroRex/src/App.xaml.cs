@@ -131,7 +131,9 @@ namespace BraroRex
 
         public App()
         {
-            // Override localization language, if specified in user settings
+            // Override localization language, if specified in user settings; a failure is logged
+            // once the logger exists
+            Exception LocalizationError = null;
             if (!string.IsNullOrEmpty(Settings.Default.LocalizationOverride))
             {
                 try
@@ -148,13 +150,16 @@ namespace BraroRex
                 }
                 catch (Exception e)
                 {
-                    Log?.Warning(e, "Localization override failure. An invalid culture was probably specified.");
+                    LocalizationError = e;
                 }
             }
 
             // Parse logging level from config
-            LogEventLevel MinimumLoggingLevel = LogEventLevel.Debug;
-            Enum.TryParse(ConfigurationManager.AppSettings["MinimumLoggingLevel"], out MinimumLoggingLevel);
+            LogEventLevel MinimumLoggingLevel;
+            if (!Enum.TryParse(ConfigurationManager.AppSettings["MinimumLoggingLevel"], out MinimumLoggingLevel))
+            {
+                MinimumLoggingLevel = LogEventLevel.Debug;
+            }
 
             // Initialize logger
             string ProgramDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
@@ -172,6 +177,10 @@ namespace BraroRex
             // ForContext<App> fills {SourceContext} in the output template with this class's full
             // name.
             Log = Serilog.Log.ForContext<App>();
+            if (LocalizationError != null)
+            {
+                Log.Warning(LocalizationError, "Localization override failure. An invalid culture was probably specified.");
+            }
 
             // Log application version at startup to help with debugging/logfile analysis
             string VersionInfo = FileVersionInfo.GetVersionInfo(Assembly.GetEntryAssembly().Location).ProductVersion;
@@ -689,7 +698,7 @@ namespace BraroRex
                     // unless there is an update
                     SetSparkleUpdateSettings(
                         Settings.Default.CheckForUpdates,
-                        TimeSpan.FromSeconds(Settings.Default.UpdateCheckIntervalInMinutes));
+                        TimeSpan.FromMinutes(Settings.Default.UpdateCheckIntervalInMinutes));
                     // The appcast URL and check settings are applied before Init.
                     Sparkle.Init();
 
@@ -699,7 +708,7 @@ namespace BraroRex
 
                     // Check if the last update time was too long ago - if so, check for updates now
                     TimeSpan CheckTime = Sparkle.LastCheckTime + TimeSpan.FromMinutes(Settings.Default.UpdateCheckIntervalInMinutes) - DateTime.Now;
-                    if (CheckTime.Ticks > int.MaxValue)
+                    if (CheckTime.TotalMilliseconds > int.MaxValue)
                     {
                         // DispatcherTimer rejects intervals longer than int.MaxValue milliseconds
                         // (about 24.8 days), so the remaining time is capped there.
@@ -758,11 +767,11 @@ namespace BraroRex
                 CheckForUpdates(false);
 
                 // Restore the correct interval in case it was set too big due to an overflow problem
-                if (UpdateTimer.Interval != TimeSpan.FromSeconds(Settings.Default.UpdateCheckIntervalInMinutes))
+                if (UpdateTimer.Interval != TimeSpan.FromMinutes(Settings.Default.UpdateCheckIntervalInMinutes))
                 {
                     // After the first tick the interval returns to the configured value, so the
                     // shortened catch-up interval from startup applies only once.
-                    UpdateTimer.Interval = TimeSpan.FromSeconds(Settings.Default.UpdateCheckIntervalInMinutes);
+                    UpdateTimer.Interval = TimeSpan.FromMinutes(Settings.Default.UpdateCheckIntervalInMinutes);
                 }
             }
         }
@@ -823,12 +832,12 @@ namespace BraroRex
 
                 SetSparkleUpdateSettings(
                     Settings.Default.CheckForUpdates,
-                    TimeSpan.FromSeconds(Settings.Default.UpdateCheckIntervalInMinutes));
+                    TimeSpan.FromMinutes(Settings.Default.UpdateCheckIntervalInMinutes));
 
                 // The timer restarts with the new interval, or stays stopped when checks are
                 // turned off.
                 UpdateTimer.Stop();
-                UpdateTimer.Interval = TimeSpan.FromSeconds(Settings.Default.UpdateCheckIntervalInMinutes);
+                UpdateTimer.Interval = TimeSpan.FromMinutes(Settings.Default.UpdateCheckIntervalInMinutes);
                 if (Settings.Default.CheckForUpdates)
                 {
                     UpdateTimer.Start();

@@ -208,6 +208,8 @@ namespace BraroRex
 
 		public void Stop()
 		{
+			// No reconnect is queued after a stop.
+			CheckConnectionTimer.Stop();
 			// Only an open channel is closed. Calling Close on a faulted channel would throw.
 			if (((IClientChannel)ICloakIPCServiceProxy)?.State == CommunicationState.Opened)
 			{
@@ -285,7 +287,9 @@ namespace BraroRex
 				{
 					((IClientChannel) ICloakIPCServiceProxy).Faulted -= IPCChannelFaulted;
 					((IClientChannel) ICloakIPCServiceProxy).Opened -= IPCChannelOpened;
+					((IClientChannel) ICloakIPCServiceProxy).Abort();
 				}
+				ICloakIPCServiceFactory?.Abort();
 				ICloakIPCServiceFactory = null;
 				ICloakIPCServiceProxy = null;
 				// The timer was stopped before this attempt. Restarting it queues the next attempt
@@ -296,7 +300,7 @@ namespace BraroRex
 
 		private void CheckConnectionTimerElapsed(object sender, ElapsedEventArgs e)
 		{
-			if (((IClientChannel)ICloakIPCServiceProxy)?.State != CommunicationState.Opened || ((IClientChannel)ICloakIPCServiceProxy)?.State != CommunicationState.Opening)
+			if (((IClientChannel)ICloakIPCServiceProxy)?.State != CommunicationState.Opened && ((IClientChannel)ICloakIPCServiceProxy)?.State != CommunicationState.Opening)
 			{
 				// Stopping the timer keeps ticks from starting more connects while this one runs.
 				// The failure and fault paths restart it.
@@ -326,8 +330,10 @@ namespace BraroRex
 				// so each fault is handled once.
 				client.Faulted -= IPCChannelFaulted;
 				client.Opened -= IPCChannelOpened;
+				client.Abort();
 			}
 			ServiceConnectionState = EServiceConnectionState.Disconnected;
+			ICloakIPCServiceFactory?.Abort();
 			ICloakIPCServiceFactory = null;
 			ICloakIPCServiceProxy = null;
 			// Reconnection is left to the timer, not done inside the fault callback.

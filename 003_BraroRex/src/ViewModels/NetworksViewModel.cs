@@ -294,8 +294,8 @@ namespace BraroRex.ViewModels
             {
                 return new DelegateCommand(() =>
                 {
-                    // Requires NewSSID to be non-null; trimming means "Home " and "Home" count as
-                    // the same entry.
+                    // Runs only while NewSSID passes its Required check; trimming means "Home " and
+                    // "Home" count as the same entry.
                     string Trimmed = NewSSID.Trim();
                     if (!TrustedSSIDs.Contains(Trimmed))
                         TrustedSSIDs.Add(Trimmed);
@@ -305,7 +305,7 @@ namespace BraroRex.ViewModels
                     NewSSID = string.Empty;
 
                     IsAddingSSIDMode = false;
-                }, null);
+                }, () => string.IsNullOrEmpty(this[nameof(NewSSID)]));
             }
         }
 

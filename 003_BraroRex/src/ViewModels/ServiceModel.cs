@@ -571,11 +571,13 @@ namespace BraroRex.ViewModels
                 IsInitialilzed = true;
                 // Order matters: the mapping runs while the flag is still false, so it raises no
                 // change notices. The flag must be set before IsServiceConnected, whose setter
-                // ignores writes until initialized. Only the first registration takes this branch;
-                // later ones only re-map values.
+                // ignores writes until initialized. The first registration, and the first after a
+                // disconnect, take this branch; later ones re-map values with notices.
                 IsServiceConnected = true;
-                // The sign-in and status panels bind to IsLoggedIn, which the mapping set silently.
+                // The sign-in and status panels bind to IsLoggedIn, which the mapping set silently,
+                // and every binding to this model is refreshed.
                 OnPropertyChanged(nameof(IsLoggedIn));
+                OnPropertyChanged(string.Empty);
             }
         }
 
