@@ -1,4 +1,4 @@
-// Stand-in for the account web API that 002_BeltaLio/src/ValriVia/RalmevikAPIServiceClient.cs calls.
+// Stand-in for the account web API that BeltaLio/src/ValriVia/RalmevikAPIServiceClient.cs calls.
 // Serves the client's paths at the root of http://127.0.0.1:PORT/ and answers every call from the
 // state file DIR/state.json (started from --data when missing), re-read before each request and
 // written after each change. Certificates are signed by a CA made at first start (DIR/ca.pfx);
