@@ -110,7 +110,7 @@ namespace Tests
             Assert.True(((WebServiceHttpError)WebServiceError.Create(HttpFault(WebExceptionStatus.NameResolutionFailure))).IsTransient);
 
             var Unauthorised = (WebServiceHttpError)WebServiceError.Create(HttpStatusCode.Unauthorized);
-            Assert.True(Unauthorised.IsAuthorizatrionFailure);
+            Assert.True(Unauthorised.IsAuthorizationFailure);
             Assert.False(Unauthorised.IsTransient);
             Assert.True(((WebServiceHttpError)WebServiceError.Create(HttpStatusCode.InternalServerError)).IsTransient);
             Assert.False(((WebServiceHttpError)WebServiceError.Create(HttpStatusCode.NotFound)).IsTransient);

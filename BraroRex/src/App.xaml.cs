@@ -626,15 +626,15 @@ namespace BraroRex
                 // returns.
                 RunUIAction(() =>
                 {
-                    ShowBallonMessageInternal(Message, Icon);
+                    ShowBalloonMessageInternal(Message, Icon);
                 });
             }
             else
             {
-                ShowBallonMessageInternal(Message, Icon);
+                ShowBalloonMessageInternal(Message, Icon);
             }
         }
-        private void ShowBallonMessageInternal(string Message, BalloonIcon Icon)
+        private void ShowBalloonMessageInternal(string Message, BalloonIcon Icon)
         {
             NotifyIcon.ShowBalloonTip("Encrypt.me", Message, Icon);
         }
@@ -686,7 +686,7 @@ namespace BraroRex
                 Log.Information("Initializing WinSparkle");
                 // The x64 or x86 copy is chosen by process bitness and loaded from that subfolder
                 // before WinSparkle.Current is first used.
-                Utilites.LoadUnmanagedLibrary(Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), Environment.Is64BitProcess ? "x64" : "x86", "WinSparkle.dll"));
+                Utilities.LoadUnmanagedLibrary(Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), Environment.Is64BitProcess ? "x64" : "x86", "WinSparkle.dll"));
 
                 WinSparkle Sparkle = WinSparkle.Current;
                 if (Sparkle != null)
@@ -780,15 +780,15 @@ namespace BraroRex
         /// Set the update polling interval for WinSparkle
         /// </summary>
         /// <param name="CheckForUpdates"></param>
-        /// <param name="IntervalInSeconds"></param>
-        private void SetSparkleUpdateSettings(bool CheckForUpdates, TimeSpan IntervalInSeconds)
+        /// <param name="Interval"></param>
+        private void SetSparkleUpdateSettings(bool CheckForUpdates, TimeSpan Interval)
         {
             WinSparkle Sparkle = WinSparkle.Current;
             if (Sparkle != null)
             {
-                Log.Debug("Updating WinSparkles settings to : {Check}, {Interval}", CheckForUpdates, IntervalInSeconds);
+                Log.Debug("Updating WinSparkles settings to : {Check}, {Interval}", CheckForUpdates, Interval);
                 Sparkle.AutomaticCheckForUpdates = CheckForUpdates;
-                Sparkle.UpdateCheckInterval = IntervalInSeconds;
+                Sparkle.UpdateCheckInterval = Interval;
             }
         }
 

@@ -567,7 +567,7 @@ namespace BeltaLio
                         Log.Warning("Timeout requesting network certificates - will try again later");
                         return null;
                     }
-                    else if (WebServiceError is WebServiceHttpError && ((WebServiceHttpError)WebServiceError).IsAuthorizatrionFailure == true)
+                    else if (WebServiceError is WebServiceHttpError && ((WebServiceHttpError)WebServiceError).IsAuthorizationFailure == true)
                     {
                         Log.Warning("Device detected as unauthorized while requesting certificates");
                         return null;

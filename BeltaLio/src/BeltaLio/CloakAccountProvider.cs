@@ -42,7 +42,7 @@ namespace BeltaLio
             ValriVia.CloakAPIServiceClient.GetAccountStatus(DeviceProvider.Properties.DeviceID, DeviceProvider.Properties.AuthToken).Result.Match(
                 WebServiceError =>
                 {
-                    if (WebServiceError is ValriVia.WebServiceHttpError && ((ValriVia.WebServiceHttpError)WebServiceError).IsAuthorizatrionFailure)
+                    if (WebServiceError is ValriVia.WebServiceHttpError && ((ValriVia.WebServiceHttpError)WebServiceError).IsAuthorizationFailure)
                     {
                         Log.Warning("Device detected as unauthorized");
                         CloakDeviceProvider.UnregisterHelper(Host);
@@ -147,7 +147,7 @@ namespace BeltaLio
                     } else if (WebServiceError is ValriVia.WebServiceHttpError && ((ValriVia.WebServiceHttpError)(WebServiceError)).IsTransient)
                     {
                         return IPCServiceLibrary.ServiceResult.Unavailable;
-                    } else if (WebServiceError is ValriVia.WebServiceHttpError && ((ValriVia.WebServiceHttpError)(WebServiceError)).IsAuthorizatrionFailure)
+                    } else if (WebServiceError is ValriVia.WebServiceHttpError && ((ValriVia.WebServiceHttpError)(WebServiceError)).IsAuthorizationFailure)
                     {
                         Log.Warning("Device detected as unauthorized");
                         CloakDeviceProvider.UnregisterHelper(Host);

@@ -150,7 +150,7 @@ namespace BeltaLio
                 {
                     // An authorization failure means the server no longer accepts this device. The
                     // whole local state is reset rather than retried.
-                    if (WebServiceError is WebServiceHttpError && ((WebServiceHttpError)WebServiceError).IsAuthorizatrionFailure)
+                    if (WebServiceError is WebServiceHttpError && ((WebServiceHttpError)WebServiceError).IsAuthorizationFailure)
                     {
                         CloakDeviceProvider.Log.Warning("Device detected as unauthorized");
                         CloakDeviceProvider.UnregisterHelper(Host);
@@ -176,7 +176,7 @@ namespace BeltaLio
             CloakAPIServiceClient.GetDeviceStatus(Properties.DeviceID, Properties.AuthToken).Result
                 .Match((WebServiceError WebServiceError) =>
                 {
-                    if (WebServiceError is WebServiceHttpError && ((WebServiceHttpError)WebServiceError).IsAuthorizatrionFailure)
+                    if (WebServiceError is WebServiceHttpError && ((WebServiceHttpError)WebServiceError).IsAuthorizationFailure)
                     {
                         CloakDeviceProvider.Log.Warning("Device detected as unauthorized");
                         CloakDeviceProvider.UnregisterHelper(Host);

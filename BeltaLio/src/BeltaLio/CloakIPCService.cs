@@ -367,7 +367,7 @@ namespace BeltaLio
         /// Ensures that service is not faulted before executing method
         /// </summary>
         /// <param name="IPCMethodName"></param>
-        private void IsServiceFaulted([System.Runtime.CompilerServices.CallerMemberName] string IPCMethodName = null)
+        private void EnsureServiceIsNotFaulted([System.Runtime.CompilerServices.CallerMemberName] string IPCMethodName = null)
         {
             // Guard run first by most operations; a faulted service rejects the call before any
             // state is read or changed.
@@ -478,7 +478,7 @@ namespace BeltaLio
         /// <param name="Password"></param>
         public ServiceResult Login(string Email, string Password)
         {
-            IsServiceFaulted();
+            EnsureServiceIsNotFaulted();
             string SessionId = OperationContext.Current.SessionId;
             Log.Information("Login request from Client with ID {SessionId}", SessionId);
 
@@ -499,7 +499,7 @@ namespace BeltaLio
         /// <returns></returns>
         public Either<ServiceResult, bool> IsLoggedIn()
         {
-            IsServiceFaulted();
+            EnsureServiceIsNotFaulted();
 
             return SettingsManager.Instance.CloakDeviceProvider.Properties.IsRegistered;
         }
@@ -509,7 +509,7 @@ namespace BeltaLio
         /// </summary>
         public ServiceResult Logout()
         {
-            IsServiceFaulted();
+            EnsureServiceIsNotFaulted();
             EnsureSyncLockIsHeld();
             string SessionId = OperationContext.Current.SessionId;
             Log.Information("Logout request from Client with ID {SessionId}", SessionId);
@@ -529,7 +529,7 @@ namespace BeltaLio
         /// </summary>
         public Either<ServiceResult, Preferences> GetPreferences()
         {
-            IsServiceFaulted();
+            EnsureServiceIsNotFaulted();
             string SessionId = OperationContext.Current.SessionId;
             Log.Information("Sending Preferences to UI Client with ID {SessionId}", SessionId);
             EnsureSyncLockIsHeld();
@@ -552,7 +552,7 @@ namespace BeltaLio
         /// <param name="Preferences"></param>
         public ServiceResult UpdatePreferences(Preferences Preferences)
         {
-            IsServiceFaulted();
+            EnsureServiceIsNotFaulted();
             string SessionId = OperationContext.Current.SessionId;
             Log.Information("Updating Preferences from UI Client with ID {SessionId}", SessionId);
             EnsureSyncLockIsHeld();
@@ -568,7 +568,7 @@ namespace BeltaLio
         /// </summary>
         public Either<ServiceResult, AccountSettings> GetAccountSettings()
         {
-            IsServiceFaulted();
+            EnsureServiceIsNotFaulted();
             string SessionId = OperationContext.Current.SessionId;
             Log.Information("Sending Account settings to UI Client with ID {SessionId}", SessionId);
             EnsureSyncLockIsHeld();
@@ -590,7 +590,7 @@ namespace BeltaLio
         /// <param name="AccountSettings"></param>
         public ServiceResult UpdateAccountSettings(UpdatedAccountSettings AccountSettings)
         {
-            IsServiceFaulted();
+            EnsureServiceIsNotFaulted();
             string SessionId = OperationContext.Current.SessionId;
             Log.Information("Updating Account settings from UI Client with ID {SessionId}", SessionId);
             EnsureSyncLockIsHeld();
@@ -613,7 +613,7 @@ namespace BeltaLio
         /// </summary>
         public ServiceResult SecureConnection()
         {
-            IsServiceFaulted();
+            EnsureServiceIsNotFaulted();
             string SessionId = OperationContext.Current.SessionId;
             Log.Information("VPN connect requested from Client with ID {SessionId}", SessionId);
 
@@ -646,7 +646,7 @@ namespace BeltaLio
         /// </summary>
         public ServiceResult UnsecureConnection()
         {
-            IsServiceFaulted();
+            EnsureServiceIsNotFaulted();
             string SessionId = OperationContext.Current.SessionId;
             Log.Information("VPN disconnection request from Client with ID {SessionId}", SessionId);
 
@@ -676,7 +676,7 @@ namespace BeltaLio
         /// <param name="TargetID"></param>
         public ServiceResult SelectNetworkTarget(string TargetID)
         {
-            IsServiceFaulted();
+            EnsureServiceIsNotFaulted();
             string SessionId = OperationContext.Current.SessionId;
             Log.Information("Encrypt.me network selection change request from Client with ID {SessionId}", SessionId);
 
@@ -699,7 +699,7 @@ namespace BeltaLio
         /// </summary>
         public ServiceResult SyncChanges()
         {
-            IsServiceFaulted();
+            EnsureServiceIsNotFaulted();
             string SessionId = OperationContext.Current.SessionId;
             Log.Information("Sync changes request from Client with ID {SessionId}", SessionId);
 

@@ -179,7 +179,7 @@ namespace BeltaLio
                       SettingsManager.Instance.CloakDeviceProvider.Properties.AuthToken).Result
               .Match((WebServiceError WebServiceError) =>
               {
-                  if (WebServiceError is WebServiceHttpError && ((WebServiceHttpError)WebServiceError).IsAuthorizatrionFailure)
+                  if (WebServiceError is WebServiceHttpError && ((WebServiceHttpError)WebServiceError).IsAuthorizationFailure)
                   {
                       CloakPreferencesProvider.Log.Warning("Device detected as unauthorized");
                       CloakDeviceProvider.UnregisterHelper(Host);
@@ -228,7 +228,7 @@ namespace BeltaLio
                                                  SettingsManager.Instance.CloakDeviceProvider.Properties.AuthToken).Result
               .Match((WebServiceError WebServiceError) =>
               {
-                  if (WebServiceError is WebServiceHttpError && ((WebServiceHttpError)WebServiceError).IsAuthorizatrionFailure)
+                  if (WebServiceError is WebServiceHttpError && ((WebServiceHttpError)WebServiceError).IsAuthorizationFailure)
                   {
                       CloakPreferencesProvider.Log.Warning("Device detected as unauthorized");
                       CloakDeviceProvider.UnregisterHelper(Host);

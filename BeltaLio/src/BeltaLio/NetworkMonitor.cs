@@ -632,10 +632,10 @@ namespace BeltaLio
 				{
 					//Check for untrusted connections, ordered by ConnectionType for preference of WiFi then Ethernet then Cellular
 
-					var UntrustedConnections = from chunk in NetworkConnections
-											   where chunk.TrustLevel == NetworkConnection.ETrustLevel.Untrusted
-											   orderby chunk.ConnectionType
-											   select chunk;
+					var UntrustedConnections = from Connection in NetworkConnections
+											   where Connection.TrustLevel == NetworkConnection.ETrustLevel.Untrusted
+											   orderby Connection.ConnectionType
+											   select Connection;
 
 					if (UntrustedConnections.Any())
 					{

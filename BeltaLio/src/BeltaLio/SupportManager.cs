@@ -116,7 +116,7 @@ namespace BeltaLio
             {
                 return ServiceResult.Unavailable;
             }
-            else if (WebServiceError is WebServiceHttpError && ((WebServiceHttpError)WebServiceError).IsAuthorizatrionFailure)
+            else if (WebServiceError is WebServiceHttpError && ((WebServiceHttpError)WebServiceError).IsAuthorizationFailure)
             {
                 Log.Warning("Device detected as unauthorized");
                 CloakDeviceProvider.UnregisterHelper(SettingsManager.Instance);

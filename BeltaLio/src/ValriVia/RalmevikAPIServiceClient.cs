@@ -97,7 +97,7 @@ namespace ValriVia
                 ||  StatusCode == HttpStatusCode.ServiceUnavailable 
                 ||  StatusCode == HttpStatusCode.InternalServerError
                 ; } }
-        public bool IsAuthorizatrionFailure { get { return StatusCode == HttpStatusCode.Unauthorized ; } }
+        public bool IsAuthorizationFailure { get { return StatusCode == HttpStatusCode.Unauthorized ; } }
         public override void Log(string Message) 
         {
             var Level = IsTransient?Serilog.Events.LogEventLevel.Warning : Serilog.Events.LogEventLevel.Error;
@@ -133,12 +133,12 @@ namespace ValriVia
         public static int POSIXTime { get { return (int)(System.DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1))).TotalSeconds; } }
 
         /// <summary>
-        /// The same 30 seconds as HttpTimeoutIsSeconds; only this field is applied to clients.
+        /// The same 30 seconds as HttpTimeoutInSeconds; only this field is applied to clients.
         /// </summary>
         public static TimeSpan HttpTimeoutPeriod = TimeSpan.FromSeconds(30);
 
 
-        private const int HttpTimeoutIsSeconds = 30;
+        private const int HttpTimeoutInSeconds = 30;
         // A non-empty APIAddress setting replaces the built-in mirrors.
         private static List<string> ApiMirrors = !String.IsNullOrEmpty(BeltaLio.Properties.Settings.Default.APIAddress) ? new List<string> { BeltaLio.Properties.Settings.Default.APIAddress } : new List<string>
         {

@@ -95,7 +95,7 @@ namespace BraroRex.ViewModels
                     // Order matters: the resets above still raise change notices because the flag
                     // is set. After this line every setter stays silent until the next
                     // registration, and IsServiceConnected ignores writes.
-                    IsInitialilzed = false;
+                    IsInitialized = false;
                     IsAccountExpired = false;
                     break;
             }
@@ -213,7 +213,7 @@ namespace BraroRex.ViewModels
         [Conditional("DEBUG")]
         private void ThrowIfNotInitialized()
         {
-            if (!IsInitialilzed)
+            if (!IsInitialized)
             {
                 Log.Fatal("Attempted to use ServiceModel before it was initialized");
                 throw new InvalidOperationException("Attempted to use ServiceModel before it was initialized");
@@ -225,7 +225,7 @@ namespace BraroRex.ViewModels
             // Note: PropertyMapping will only update the properties in here while we're initialized,
             // so we need to supress property change notifications while being mapped, otherwise we'd
             // get a ton of them when the IPC service is first constructed.
-            if (IsInitialilzed)
+            if (IsInitialized)
             {
                 // Before the first client registration, and after a disconnect, every change
                 // notice from this class is dropped.
@@ -233,7 +233,7 @@ namespace BraroRex.ViewModels
             }
         }
 
-        private bool IsInitialilzed;
+        private bool IsInitialized;
 
         private bool Disposed;
 
@@ -247,7 +247,7 @@ namespace BraroRex.ViewModels
             private set
             {
                 // Only allow updating if we're initialized
-                if (IsInitialilzed)
+                if (IsInitialized)
                 {
                     _IsServiceConnected = value;
                     OnPropertyChanged(nameof(IsServiceConnected));
@@ -566,9 +566,9 @@ namespace BraroRex.ViewModels
         {
             ObjectPropertyMapper.MapValues(Status, this);
 
-            if (!IsInitialilzed)
+            if (!IsInitialized)
             {
-                IsInitialilzed = true;
+                IsInitialized = true;
                 // Order matters: the mapping runs while the flag is still false, so it raises no
                 // change notices. The flag must be set before IsServiceConnected, whose setter
                 // ignores writes until initialized. The first registration, and the first after a

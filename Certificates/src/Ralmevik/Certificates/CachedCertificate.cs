@@ -113,7 +113,7 @@ namespace Ralmevik.Certificates {
 
     public ILogger Logger { get; private set; }
 
-    readonly string Description = "PFX_PASSWORD_PLACEHOLDER";
+    readonly string PfxPassword = "PFX_PASSWORD_PLACEHOLDER";
     private int RefCount = 1;
 
     public CachedCertificate(string Base64CertData, EType Type, bool IsPublic, ILogger Logger) {
@@ -147,7 +147,7 @@ namespace Ralmevik.Certificates {
               // Create the certificate
               X509Certificate2 PrivateKeyCertificate = new X509Certificate2(
                 Convert.FromBase64String(Base64PrivateKeyData),
-                Description,
+                PfxPassword,
                   X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable
               );
               // The key data must decode to a certificate that carries a private key; if it has

@@ -5,9 +5,9 @@ using Serilog;
 
 namespace BraroRex.Utils
 {
-    public static class Utilites
+    public static class Utilities
     {
-        private static ILogger Log = Serilog.Log.ForContext(typeof(Utilites));
+        private static ILogger Log = Serilog.Log.ForContext(typeof(Utilities));
 
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern IntPtr LoadLibrary(string FileName);
