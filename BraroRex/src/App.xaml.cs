@@ -183,8 +183,7 @@ namespace BraroRex
             }
 
             // Log application version at startup to help with debugging/logfile analysis
-            string VersionInfo = FileVersionInfo.GetVersionInfo(Assembly.GetEntryAssembly().Location).ProductVersion;
-            Log.Information("Initialize UI version: {VersionInfo}", VersionInfo);
+            Log.Information("Initialize UI version: {VersionInfo}", AppVersion);
 
             // Add handlers to the application context
             DispatcherUnhandledException += App_DispatcherUnhandledException;

@@ -123,7 +123,7 @@ namespace Topshelf
             {
                 Start = control => started(service, control),
                 Stop = control => stopped(service, control),
-                PowerEvent = powerEvent == null ? null : (Func<HostControl, PowerEventArguments, bool>)((control, args) => powerEvent(service, control, args)),
+                PowerEvent = powerEvent == null ? null : (control, args) => powerEvent(service, control, args),
             };
         }
     }

@@ -253,8 +253,7 @@ namespace BeltaLio
                         var Passes = new List<Pass>();
                         foreach (var Pass in (RalmevikAPIDataTypes.Pass[])Value)
                         {
-                            var OutPass = new Pass() { ProductID = Pass.product_id, Days = Pass.days };
-                            Passes.Add(OutPass);
+                            Passes.Add(new Pass() { ProductID = Pass.product_id, Days = Pass.days });
                         }
                         return Passes.AsReadOnly();
                     }
@@ -277,8 +276,7 @@ namespace BeltaLio
             {
                 // The incoming collection is copied, so the stored list is not shared with the
                 // caller's collection.
-                var PassList = new List<Pass>(value);
-                SetProperty(PassList);
+                SetProperty(new List<Pass>(value));
             }
         }
     }

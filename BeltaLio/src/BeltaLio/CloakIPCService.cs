@@ -123,7 +123,7 @@ namespace BeltaLio
                 }
 
                 // De-register handler when it's no longer needed
-                ((ICommunicationObject)ClientChannel).Closing -= Channel_Closing;
+                ClientChannel.Closing -= Channel_Closing;
             }
         }
         #endregion
@@ -412,7 +412,7 @@ namespace BeltaLio
                     }
 
                     // Register handler for channel closure
-                    ((ICommunicationObject)OperationContext.Current.Channel).Closing += Channel_Closing;
+                    OperationContext.Current.Channel.Closing += Channel_Closing;
 
                     Log.Information("Client with ID {SessionId} has successfully connected", SessionId);
 

@@ -161,7 +161,7 @@ namespace BeltaLio
 						break;
 				}
 
-				IPCServiceLibrary.NetworkConnection networkConnection = new IPCServiceLibrary.NetworkConnection()
+				return new IPCServiceLibrary.NetworkConnection()
 				{
 					Name = Name,
 					SSID = SSID,
@@ -169,8 +169,6 @@ namespace BeltaLio
 					TrustLevel = ipcTrustLevel,
 					IsPrimary = IsPrimary
 				};
-
-				return networkConnection;
 			}
 		}
 

@@ -136,8 +136,7 @@ namespace BeltaLio
             Serilog.Log.Logger = LoggerConfiguration.CreateLogger();
             Log = Serilog.Log.ForContext<Service>();
 
-            string VersionInfo = ApplicationSettings.AppVersion;
-            Log.Information("Initialize service version: {VersionInfo}", VersionInfo);
+            Log.Information("Initialize service version: {VersionInfo}", ApplicationSettings.AppVersion);
         }
         /// <summary>
         /// Does nothing itself. Calling it forces the static constructor to run so logging is

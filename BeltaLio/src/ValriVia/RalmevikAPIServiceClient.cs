@@ -27,8 +27,7 @@ namespace ValriVia
             {
                 if (e.InnerException is WebException)
                 {
-                    var ST = ((WebException)e.InnerException).Status;
-                    switch(ST)
+                    switch(((WebException)e.InnerException).Status)
                     {
                         case WebExceptionStatus.ConnectFailure:
                         case WebExceptionStatus.NameResolutionFailure:
@@ -51,8 +50,6 @@ namespace ValriVia
             }
             else if (e is System.Threading.Tasks.TaskCanceledException)
             {
-                var TCE = (System.Threading.Tasks.TaskCanceledException)e;
-                var CT = TCE.CancellationToken;
                 // HttpClient's own timeout ends the request with a cancelled task.
                 return WebServiceError.Create(HttpStatusCode.RequestTimeout);
             }
@@ -133,9 +130,9 @@ namespace ValriVia
         public static int POSIXTime { get { return (int)(System.DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1))).TotalSeconds; } }
 
         /// <summary>
-        /// The same 30 seconds as HttpTimeoutInSeconds; only this field is applied to clients.
+        /// The timeout that every client below applies.
         /// </summary>
-        public static TimeSpan HttpTimeoutPeriod = TimeSpan.FromSeconds(30);
+        public static TimeSpan HttpTimeoutPeriod = TimeSpan.FromSeconds(HttpTimeoutInSeconds);
 
 
         private const int HttpTimeoutInSeconds = 30;
@@ -204,8 +201,7 @@ namespace ValriVia
             {
                 if (Field.GetValue(Data) != null)
                 {
-                    var Value = new KeyValuePair<string, string>(Field.Name, Field.GetValue(Data).ToString());
-                    Parameters.Add(Value);
+                    Parameters.Add(new KeyValuePair<string, string>(Field.Name, Field.GetValue(Data).ToString()));
                 }
             }
             return new FormUrlEncodedContent(Parameters);

@@ -55,10 +55,9 @@ namespace BraroRex.ViewModels
                 try
                 {
                     MessagePopupViewModel.Log.Information("Launching process to open Uri: {Uri}", Uri.AbsoluteUri);
-                    var psi = new ProcessStartInfo(Uri.AbsoluteUri);
                     // Shell execute is the .NET Framework default, so the address opens in the
                     // default browser.
-                    Process.Start(psi);
+                    Process.Start(new ProcessStartInfo(Uri.AbsoluteUri));
                 }
                 catch (Exception ex)
                 {

@@ -38,10 +38,9 @@ namespace BraroRex.ViewModels
                 try
                 {
                     SignInPopupViewModel.Log.Information("Launching process to open Uri: {Uri}", Uri.AbsoluteUri);
-                    var psi = new ProcessStartInfo(Uri.AbsoluteUri);
                     // On .NET Framework, ProcessStartInfo defaults to shell execute, so the
                     // address opens in the default browser.
-                    Process.Start(psi);
+                    Process.Start(new ProcessStartInfo(Uri.AbsoluteUri));
                 }
                 catch (Exception ex)
                 {

@@ -14,7 +14,7 @@ namespace BraroRex.Views
     /// </summary>
     public partial class Settings
     {
-        private static new ILogger Log = global::Serilog.Log.ForContext<Settings>();
+        private static ILogger Log = global::Serilog.Log.ForContext<Settings>();
 
         public Settings()
         {

@@ -49,8 +49,7 @@ namespace PropertyProviders
         /// </summary>
         protected T GetProperty<T>([CallerMemberName] string PropertyName = null)
         {
-            T Setting = PersistentProvider.GetValue<T>(PropertyName);
-            return Setting;
+            return PersistentProvider.GetValue<T>(PropertyName);
         }
 
         protected bool SetProperty<T>(T Value, [CallerMemberName] string PropertyName = null)

@@ -53,20 +53,17 @@ namespace Ralmevik.Certificates
                 foreach (var Anchor in Response.anchors)
                 { 
                     Logger.Debug($"Building CachedCertificate for an Anchor, isPublic={Anchor.is_public}");
-                    var tCert = new CachedCertificate(Anchor.data, CachedCertificate.EType.Anchor, Anchor.is_public, Logger);
-                    CertificatesFromResponse.Add(tCert);
+                    CertificatesFromResponse.Add(new CachedCertificate(Anchor.data, CachedCertificate.EType.Anchor, Anchor.is_public, Logger));
                 }
                 foreach (var Intermediate in Response.intermediates)
                 { 
                     Logger.Debug($"Building CachedCertificate for an Intermediate, isPublic={Intermediate.is_public}");
-                    var tCert = new CachedCertificate(Intermediate.data, CachedCertificate.EType.Intermediate, Intermediate.is_public, Logger);
-                    CertificatesFromResponse.Add(tCert);
+                    CertificatesFromResponse.Add(new CachedCertificate(Intermediate.data, CachedCertificate.EType.Intermediate, Intermediate.is_public, Logger));
                 }
                 foreach (var Extra in Response.extras)
                 { 
                     Logger.Debug($"Building CachedCertificate for an Extra, isPublic={Extra.is_public}");
-                    var tCert = new CachedCertificate(Extra.data, CachedCertificate.EType.Extra, Extra.is_public, Logger);
-                    CertificatesFromResponse.Add(tCert);
+                    CertificatesFromResponse.Add(new CachedCertificate(Extra.data, CachedCertificate.EType.Extra, Extra.is_public, Logger));
                 }
                 return CertificatesFromResponse;
             }
