@@ -31,9 +31,9 @@ namespace ValriVia
                     ret.AddedErrors(Key, Value);
                 }
             }
-            catch (Exception existingE)
+            catch (Exception ex)
             {
-                Log.Error(existingE, "Unexpected Json structure for ErrorCollection. Errors are likely incomplete.");
+                Log.Error(ex, "Unexpected Json structure for ErrorCollection. Errors are likely incomplete.");
             }
             return ret;
         }
